@@ -1,0 +1,12 @@
+namespace Shared.Client.Logic.Components.VpnDriver.Contracts
+{
+    /// <summary>
+    /// A JSON-RPC message for the control channel of the site named SiteId.
+    /// </summary>
+    public class VpnDriverControlChannelMessageContract
+    {
+        public string SiteId { get; set; }
+
+        public object Message { get; set; }
+    }
+}
