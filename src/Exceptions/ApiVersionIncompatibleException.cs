@@ -1,0 +1,12 @@
+using System;
+
+namespace Shared.Client.Logic.Exceptions
+{
+    public class ApiVersionIncompatibleException : Exception
+    {
+        public ApiVersionIncompatibleException(string message, Exception innerException = null)
+            : base(message, innerException)
+        {
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Shared.Communication.Rpc
+{
+    /// <summary>
+    /// The error object of a JSON-RPC response.
+    /// </summary>
+    public class RpcError
+    {
+        public int Code { get; set; }
+
+        public string Message { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Shared.Http.Exceptions
+{
+    public class HttpUnauthorizedException : HttpException
+    {
+        public HttpUnauthorizedException(string body, string message = null)
+            : base(401, body, message)
+        {
+        }
+    }
+}
