@@ -577,7 +577,7 @@ namespace Shared.Proxy
                     break;
 
                 case VpnSubTypeFragment:
-                    if (plen <= CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE)
+                    if (plen <= CTRL_FRAGMENT_HDR_SIZE)
                     {
                         Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Too short fragment"));
                         fragmentPacketPos = 0;
@@ -586,7 +586,7 @@ namespace Shared.Proxy
                     }
 
                     uint fragmentTotalLen = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
-                    uint fragmentDataLen = (uint)(plen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                    uint fragmentDataLen = (uint)(plen - CTRL_FRAGMENT_HDR_SIZE);
 
                     if ((ulong)fragmentTotalLen + fragmentDataLen > (ulong)(int.MaxValue - (CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE)))
                     {
