@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Openssl;
 using Shared.Proxy;
@@ -202,18 +203,27 @@ namespace Shared.Client.Tests
         }
 
         [Fact]
-        public void TunnelClosedByGateway_Reconnects()
+        public void TunnelClosedByGateway_ReconnectsAndLogsInAgain_WithoutPassingOnTheReply()
         {
             var context = new ServerContext(new ServerConfig { Host = "127.0.0.1", Sites = { Site("A", new string[0], "gw-a") } });
             var server = Start(context);
+            var logins = new List<JsonNode>();
+            server.Methods["login"] = (connection, parameters) => { lock (logins) logins.Add(parameters); return new JsonObject { ["result"] = true }; };
             _device.Deploy(Deployment(context.Config), P12(context), context.CaPem);
             WaitFor(() => Status("A").Status == "Up");
-            var first = server.Connections["gw-a"].Keys.Single();
+            var channel = new VpnTextMessageCommunicationFactory(_device).Create("A", "gw-a", null);
+            var replies = new List<string>();
+            channel.OnMessageReceived += message => { lock (replies) replies.Add(message); };
+            channel.Send("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"login\",\"params\":{\"claimsToken\":\"c1\",\"entitlementToken\":\"e1\"}}");
+            WaitFor(() => { lock (replies) return replies.Count == 1; });
 
-            first.Close();
+            server.Connections["gw-a"].Keys.Single().Close();
 
-            WaitFor(() => server.Connections["gw-a"].Keys.Any(c => c != first));
+            WaitFor(() => { lock (logins) return logins.Count == 2; });
+            Assert.Equal("c1", (string)logins[1]["claimsToken"]);
             WaitFor(() => Status("A").Status == "Up");
+            Thread.Sleep(300);
+            Assert.Single(replies);
         }
 
         [Fact]
