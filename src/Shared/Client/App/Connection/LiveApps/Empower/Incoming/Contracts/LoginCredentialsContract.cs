@@ -1,0 +1,13 @@
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts
+{
+    /// <summary>
+    /// The credentials sign-in form as the user submitted it.
+    /// </summary>
+    public class LoginCredentialsContract
+    {
+        public string Username { get; set; }
+        public string Password { get; set; }
+        public bool RememberMe { get; set; }
+        public bool UseStoredCredentials { get; set; }
+    }
+}

@@ -1,0 +1,32 @@
+using System.Linq;
+using Shared.Client.App.Connection.LiveApps.Empower.View.Data;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.View
+{
+    /// <summary>
+    /// The screen while signed in: sites, session, entitlements, apps and the pending prompts.
+    /// </summary>
+    public class ConnectedView
+    {
+        private readonly EmpowerActionCenter _empowerActionCenter;
+
+        public ConnectedView(EmpowerActionCenter empowerActionCenter)
+        {
+            _empowerActionCenter = empowerActionCenter;
+        }
+
+        public object GetContract(ModelData model)
+        {
+            return new
+            {
+                sites = model.Sites,
+                sessionDetails = model.SessionDetails,
+                siteEntitlements = model.SiteEntitlements,
+                ringfenceRules = model.RingfenceRules,
+                apps = model.AppShortcutStore,
+                actions = _empowerActionCenter.ActionCenter.GetPendingConsumerActions().OfType<UserAction>().ToList()
+            };
+        }
+    }
+}
