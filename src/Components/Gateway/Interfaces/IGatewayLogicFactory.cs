@@ -1,0 +1,12 @@
+using Shared.Client.Logic.Components.ClientApps;
+
+namespace Shared.Client.Logic.Components.Gateway.Interfaces
+{
+	public interface IGatewayLogicFactory
+	{
+		/// <summary>
+		/// Null when the site (by name) or the gateway is not in the entitlement tokens.
+		/// </summary>
+		IGatewayLogic CreateGatewayLogic(string siteId, string gatewayName, string debugName, ClientAppSource clientAppSource);
+	}
+}
