@@ -151,10 +151,11 @@ namespace Shared.Client.Logic.Components.ControlChannel
             // that surface through the task and are mapped in ContinueTaskResult.
             try
             {
-                using (var cts = CommunicationHelper.GetTimeoutTokenSource())
-                {
-                    return _rpc.InvokeWithParameterObjectAsync<T>(method, contract, cts.Token);
-                }
+                var cts = CommunicationHelper.GetTimeoutTokenSource();
+                var task = _rpc.InvokeWithParameterObjectAsync<T>(method, contract, cts.Token);
+                // The source lives until the call ends, so its timer can cancel the call.
+                task.ContinueWith(_ => cts.Dispose(), TaskScheduler.Default);
+                return task;
             }
             catch (RpcException exception)
             {
