@@ -1,0 +1,46 @@
+// Stand-in controller and gateways (stubs/Server): started by hand with
+// `dotnet run --project stubs/Server [-- path/to/server.json]`; prints the CA fingerprint and a profile URL,
+// then takes typed commands on standard input (help lists them).
+using System;
+using System.IO;
+
+namespace Stubs.Server
+{
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            var config = ServerConfig.Load(args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "server.json"));
+            var context = new ServerContext(config);
+            var controller = ControllerService.Start(context);
+            ServerContext.Log($"Controller: {context.ControllerUrl}");
+            ServerContext.Log($"CA fingerprint (SHA-256): {context.CaFingerprint}");
+            ServerContext.Log($"Profile URL: {context.ProfileUrl}");
+
+            context.Commands["revoke"] = words => context.RevokedTokenIds[words[1]] = true;
+            context.Commands["rotate-ca"] = words => context.RotateCa();
+            context.Commands["help"] = words => ServerContext.Log("Commands: " + string.Join(", ", context.Commands.Keys) + ", quit");
+            string line;
+            while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+            {
+                var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 0) continue;
+                if (context.Commands.TryGetValue(words[0], out var command))
+                {
+                    try
+                    {
+                        command(words);
+                    }
+                    catch (Exception e)
+                    {
+                        ServerContext.Log($"{words[0]} failed: {e.Message}");
+                    }
+                }
+                else ServerContext.Log($"Unknown command '{words[0]}' (help lists them)");
+            }
+            // Without standard input (started in the background) it runs until it is stopped.
+            if (line == null) System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+            controller.StopAsync().Wait();
+        }
+    }
+}
