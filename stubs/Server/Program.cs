@@ -13,6 +13,7 @@ namespace Stubs.Server
             var config = ServerConfig.Load(args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "server.json"));
             var context = new ServerContext(config);
             var controller = ControllerService.Start(context);
+            GatewayRpc.RegisterCommands(context);
             ServerContext.Log($"Controller: {context.ControllerUrl}");
             ServerContext.Log($"CA fingerprint (SHA-256): {context.CaFingerprint}");
             ServerContext.Log($"Profile URL: {context.ProfileUrl}");

@@ -85,6 +85,8 @@ namespace Stubs.Server
         public bool EntitlementBasedRouting { get; set; }
         public List<RemedyConfig> Remedies { get; set; } = new List<RemedyConfig>();
         public List<GatewayConfig> Gateways { get; set; } = new List<GatewayConfig>();
+        /// <summary>Apps the site's gateways publish (app-update params: app id → { name, url }).</summary>
+        public System.Text.Json.Nodes.JsonObject Apps { get; set; }
     }
 
     public class GatewayConfig
