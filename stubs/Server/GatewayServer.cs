@@ -3,7 +3,7 @@
 // On the tunnel it speaks the control frames [250, subtype, len_hi, len_lo] + payload: READY at once,
 // ROUTES for entitlement-based sites, PING (closing a tunnel that stops answering PONG), app-health on the
 // typed command `app-health <gateway> <total> <unhealthy>`, and JSON-RPC both ways, zlib-compressed
-// when large and split into fragments above 64 KiB. Requests go to the handlers in Methods.
+// when large and split into fragments above 64 KiB, the messages handled by a GatewayRpc per tunnel.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -14,7 +14,6 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Text.Json.Nodes;
 using System.Threading;
 
 namespace Stubs.Server
@@ -31,13 +30,6 @@ namespace Stubs.Server
         /// <summary>Open tunnels by gateway name.</summary>
         public ConcurrentDictionary<string, ConcurrentDictionary<GatewayConnection, bool>> Connections { get; } =
             new ConcurrentDictionary<string, ConcurrentDictionary<GatewayConnection, bool>>();
-
-        /// <summary>
-        /// JSON-RPC method → handler getting the connection and params; it returns the reply's
-        /// {"result": …} or {"error": {"code": …, "message": …}} (ignored for notifications).
-        /// </summary>
-        public ConcurrentDictionary<string, Func<GatewayConnection, JsonNode, JsonObject>> Methods { get; } =
-            new ConcurrentDictionary<string, Func<GatewayConnection, JsonNode, JsonObject>>();
 
         public TimeSpan PingInterval { get; set; } = TimeSpan.FromSeconds(30);
 
@@ -124,7 +116,7 @@ namespace Stubs.Server
                     ClientCertificateRequired = true,
                     RemoteCertificateValidationCallback = (sender, cert, chain, errors) => cert is X509Certificate2 c && _context.IsIssuedByCa(c)
                 });
-                connection = new GatewayConnection(this, client, stream, site, gateway, (X509Certificate2)stream.RemoteCertificate);
+                connection = new GatewayConnection(_context, this, client, stream, site, gateway, (X509Certificate2)stream.RemoteCertificate);
                 connections[connection] = true;
                 ServerContext.Log($"Gateway {gateway.Name}: tunnel from {connection.ClientCertificate.Subject}");
                 connection.Send(Ready, Array.Empty<byte>());
@@ -134,7 +126,7 @@ namespace Stubs.Server
                 }
                 connection.Run();
             }
-            catch (Exception e) when (e is IOException || e is System.Security.Authentication.AuthenticationException || e is ObjectDisposedException || e is System.Text.Json.JsonException)
+            catch (Exception e) when (e is IOException || e is System.Security.Authentication.AuthenticationException || e is ObjectDisposedException || e is System.Text.Json.JsonException || e is InvalidOperationException)
             {
                 ServerContext.Log($"Gateway {gateway.Name}: tunnel ended: {e.Message}");
             }
@@ -143,6 +135,7 @@ namespace Stubs.Server
                 if (connection != null)
                 {
                     connections.TryRemove(connection, out _);
+                    connection.Rpc.Dispose();
                 }
                 stream.Dispose();
                 client.Dispose();
@@ -212,13 +205,6 @@ namespace Stubs.Server
                 buffer[offset + i] = (byte)(value >> (24 - 8 * i));
             }
         }
-
-        internal JsonObject Dispatch(GatewayConnection connection, string method, JsonNode parameters)
-        {
-            return Methods.TryGetValue(method, out var handler)
-                ? handler(connection, parameters)
-                : new JsonObject { ["error"] = new JsonObject { ["code"] = -32601, ["message"] = $"Method '{method}' not found" } };
-        }
     }
 
     /// <summary>
@@ -235,8 +221,9 @@ namespace Stubs.Server
         public SiteConfig Site { get; }
         public GatewayConfig Gateway { get; }
         public X509Certificate2 ClientCertificate { get; }
+        public GatewayRpc Rpc { get; }
 
-        internal GatewayConnection(GatewayServer server, TcpClient client, SslStream stream, SiteConfig site, GatewayConfig gateway, X509Certificate2 clientCertificate)
+        internal GatewayConnection(ServerContext context, GatewayServer server, TcpClient client, SslStream stream, SiteConfig site, GatewayConfig gateway, X509Certificate2 clientCertificate)
         {
             _server = server;
             _client = client;
@@ -244,6 +231,7 @@ namespace Stubs.Server
             Site = site;
             Gateway = gateway;
             ClientCertificate = clientCertificate;
+            Rpc = new GatewayRpc(context, site, SendIfOpen);
         }
 
         public void Close()
@@ -267,29 +255,39 @@ namespace Stubs.Server
         }
 
         /// <summary>Sends a JSON-RPC message, compressed above 100 bytes, in fragments above 64 KiB.</summary>
-        public void SendJson(JsonNode message)
+        public void SendJson(string json)
         {
-            var packed = GatewayServer.Pack(Encoding.UTF8.GetBytes(message.ToJsonString()), 100);
+            var packed = GatewayServer.Pack(Encoding.UTF8.GetBytes(json), 100);
             if (packed.Length <= 65535)
             {
                 Send(GatewayServer.JsonRpc, packed);
                 return;
             }
-            for (int offset = 1; offset < packed.Length; offset += GatewayServer.MaxFragmentData)
+            lock (_stream)
             {
-                int length = Math.Min(GatewayServer.MaxFragmentData, packed.Length - offset);
-                var fragment = new byte[6 + length];
-                fragment[0] = GatewayServer.JsonRpc;
-                fragment[1] = packed[0];
-                GatewayServer.WriteUInt32(fragment, 2, (uint)(packed.Length - offset - length));
-                Array.Copy(packed, offset, fragment, 6, length);
-                Send(GatewayServer.Fragment, fragment);
+                for (int offset = 1; offset < packed.Length; offset += GatewayServer.MaxFragmentData)
+                {
+                    int length = Math.Min(GatewayServer.MaxFragmentData, packed.Length - offset);
+                    var fragment = new byte[6 + length];
+                    fragment[0] = GatewayServer.JsonRpc;
+                    fragment[1] = packed[0];
+                    GatewayServer.WriteUInt32(fragment, 2, (uint)(packed.Length - offset - length));
+                    Array.Copy(packed, offset, fragment, 6, length);
+                    Send(GatewayServer.Fragment, fragment);
+                }
             }
         }
 
-        public void Notify(string method, JsonNode parameters)
+        /// <summary>SendJson for the control channel's own messages, which may come after the tunnel ended.</summary>
+        private void SendIfOpen(string json)
         {
-            SendJson(new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = parameters });
+            try
+            {
+                SendJson(json);
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+            {
+            }
         }
 
         /// <summary>Reads the tunnel until it ends, pinging the client and closing it when PONGs stop.</summary>
@@ -313,14 +311,14 @@ namespace Stubs.Server
 
         private void KeepAlive()
         {
+            if (DateTime.UtcNow - _lastPong > 3 * _server.PingInterval)
+            {
+                ServerContext.Log($"Gateway {Gateway.Name}: no PONG, closing the tunnel");
+                Close();
+                return;
+            }
             try
             {
-                if (DateTime.UtcNow - _lastPong > 3 * _server.PingInterval)
-                {
-                    ServerContext.Log($"Gateway {Gateway.Name}: no PONG, closing the tunnel");
-                    Close();
-                    return;
-                }
                 Send(GatewayServer.Ping, BitConverter.GetBytes(DateTime.UtcNow.Ticks));
             }
             catch (Exception e) when (e is IOException || e is ObjectDisposedException)
@@ -353,16 +351,9 @@ namespace Stubs.Server
 
         private void Receive(byte[] json)
         {
-            if (json == null || !(JsonNode.Parse(json) is JsonObject message) || message["method"] == null)
+            if (json != null)
             {
-                return;
-            }
-            var reply = _server.Dispatch(this, (string)message["method"], message["params"]);
-            if (message["id"] != null)
-            {
-                reply["jsonrpc"] = "2.0";
-                reply["id"] = message["id"].DeepClone();
-                SendJson(reply);
+                Rpc.Receive(Encoding.UTF8.GetString(json));
             }
         }
     }

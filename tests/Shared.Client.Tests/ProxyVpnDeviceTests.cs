@@ -163,7 +163,6 @@ namespace Shared.Client.Tests
         {
             var context = new ServerContext(new ServerConfig { Host = "127.0.0.1", Sites = { Site("A", new string[0], "gw-a") } });
             var server = Start(context);
-            server.Methods["size"] = (connection, parameters) => new JsonObject { ["result"] = ((string)parameters["data"]).Length };
             var received = new List<JToken>();
             _device.OnControlChannelMessageReceived += (site, message) => { lock (received) received.Add((JToken)message); };
             _device.Deploy(Deployment(context.Config), P12(context), context.CaPem);
@@ -171,16 +170,17 @@ namespace Shared.Client.Tests
             // Random hex compresses to about half: well above one 64 KiB packet either way.
             var data = Convert.ToHexString(RandomNumberGenerator.GetBytes(200000));
 
-            server.Connections["gw-a"].Keys.Single().Notify("big", new JsonObject { ["data"] = data });
+            server.Connections["gw-a"].Keys.Single().SendJson(new JsonObject { ["jsonrpc"] = "2.0", ["method"] = "big", ["params"] = data }.ToJsonString());
             _device.SendToServer(new VpnDriverControlChannelMessageContract
             {
                 SiteId = "A",
-                Message = new JObject { ["jsonrpc"] = "2.0", ["id"] = 7, ["method"] = "size", ["params"] = new JObject { ["data"] = data } }
+                Message = new JObject { ["jsonrpc"] = "2.0", ["id"] = 7, ["method"] = "login", ["params"] = new JObject { ["claimsToken"] = data, ["entitlementToken"] = "e" } }
             });
 
             WaitFor(() => { lock (received) return received.Count == 2; });
-            Assert.Equal(data, (string)received.Single(m => (string)m["method"] == "big")["params"]["data"]);
-            Assert.Equal(data.Length, (int)received.Single(m => (int?)m["id"] == 7)["result"]);
+            Assert.Equal(data, (string)received.Single(m => (string)m["method"] == "big")["params"]);
+            // The gateway read the whole request: it found the claims token invalid (error 3).
+            Assert.Equal(3, (int)received.Single(m => (int?)m["id"] == 7)["error"]["code"]);
         }
 
         [Fact]
@@ -205,25 +205,31 @@ namespace Shared.Client.Tests
         [Fact]
         public void TunnelClosedByGateway_ReconnectsAndLogsInAgain_WithoutPassingOnTheReply()
         {
-            var context = new ServerContext(new ServerConfig { Host = "127.0.0.1", Sites = { Site("A", new string[0], "gw-a") } });
+            var site = Site("A", new string[0], "gw-a");
+            site.Apps = new JsonObject { ["app1"] = new JsonObject { ["name"] = "Wiki", ["url"] = "http://10.10.0.5/" } };
+            var user = new UserConfig { Name = "alice" };
+            var context = new ServerContext(new ServerConfig { Host = "127.0.0.1", Sites = { site } });
             var server = Start(context);
-            var logins = new List<JsonNode>();
-            server.Methods["login"] = (connection, parameters) => { lock (logins) logins.Add(parameters); return new JsonObject { ["result"] = true }; };
             _device.Deploy(Deployment(context.Config), P12(context), context.CaPem);
             WaitFor(() => Status("A").Status == "Up");
             var channel = new VpnTextMessageCommunicationFactory(_device).Create("A", "gw-a", null);
-            var replies = new List<string>();
-            channel.OnMessageReceived += message => { lock (replies) replies.Add(message); };
-            channel.Send("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"login\",\"params\":{\"claimsToken\":\"c1\",\"entitlementToken\":\"e1\"}}");
-            WaitFor(() => { lock (replies) return replies.Count == 1; });
+            var received = new List<JObject>();
+            channel.OnMessageReceived += message => { lock (received) received.Add(JObject.Parse(message)); };
+            channel.Send(new JObject
+            {
+                ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "login",
+                ["params"] = new JObject { ["claimsToken"] = context.CreateClaimsToken(user, new string[0]), ["entitlementToken"] = context.CreateEntitlementToken(user, site) }
+            }.ToString());
+            WaitFor(() => { lock (received) return received.Count == 2; });
+            Assert.True((bool)received.Single(m => (int?)m["id"] == 1)["result"]);
 
             server.Connections["gw-a"].Keys.Single().Close();
 
-            WaitFor(() => { lock (logins) return logins.Count == 2; });
-            Assert.Equal("c1", (string)logins[1]["claimsToken"]);
-            WaitFor(() => Status("A").Status == "Up");
+            // Signed in again with the cached tokens: the apps come again, the login reply is not passed on.
+            WaitFor(() => { lock (received) return received.Count(m => (string)m["method"] == "app-update") == 2; });
             Thread.Sleep(300);
-            Assert.Single(replies);
+            Assert.Equal(3, received.Count);
+            Assert.Equal("Up", Status("A").Status);
         }
 
         [Fact]
