@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+
+namespace Shared.Client.Tokens
+{
+    /// <summary>
+    /// What the controller grants a signed-in user: one entitlement token per site, and the notices that go with them.
+    /// </summary>
+    public class AuthorizationData
+    {
+        public List<EntitlementToken> Tokens { get; set; } = new List<EntitlementToken>();
+
+        public List<SiteEntitlements> SiteEntitlements { get; set; } = new List<SiteEntitlements>();
+
+        public string MessageOfTheDay { get; set; }
+
+        public string ClientUpdateUrl { get; set; }
+    }
+}

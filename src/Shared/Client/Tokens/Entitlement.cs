@@ -1,0 +1,7 @@
+namespace Shared.Client.Tokens
+{
+    public class Entitlement
+    {
+        public string Name { get; set; }
+    }
+}
