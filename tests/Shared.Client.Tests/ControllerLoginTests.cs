@@ -1,0 +1,183 @@
+using System;
+using System.Linq;
+using Shared.Client.Logic.Components.Controller.Exceptions;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Resources;
+using Shared.Client.Tokens;
+using Stubs.Server;
+using Xunit;
+
+namespace Shared.Client.Tests
+{
+    public class ControllerLoginTests : IClassFixture<StandInController>
+    {
+        private readonly StandInController _controller;
+
+        public ControllerLoginTests(StandInController controller)
+        {
+            _controller = controller;
+        }
+
+        [Fact]
+        public void SignInStoresTokensVpnCertificateAndNotices()
+        {
+            var client = new ControllerClient();
+            var loginData = client.SignIn(_controller, "Local", "alice", "alice-pw");
+
+            Assert.Equal("alice", client.Tokens.ClaimsToken.Info.Username);
+            Assert.Equal(new[] { "Site A", "Site B" }, client.Tokens.AuthorizationData.Tokens.Select(t => t.SiteInfo.Name));
+            var site = client.Tokens.GetEntitlementToken("Site A");
+            Assert.Equal(2, site.SiteInfo.Gateways.Count);
+            Assert.Equal(new[] { "web-a", "ssh-a" }, site.SiteEntitlements.Entitlements.Select(e => e.Name));
+            Assert.True(client.Certificates.VpnCertificate.HasPrivateKey);
+            Assert.Equal("CN=alice, OU=Users", client.Certificates.VpnCertificate.Subject);
+            Assert.True(_controller.Context.IsIssuedByCa(client.Certificates.VpnCertificate));
+            Assert.True(client.LoginApi.IsControllerInitialized());
+            Assert.Contains(loginData.Consumables, c => c is MotdConsumable m && m.FullScreen);
+            // The device script was downloaded, so its claim carries the controller's checksum.
+            Assert.NotNull(client.DeviceClaims.UntrustedClaimsToken.Claims["script.firewall-check"]);
+            Assert.Equal(_controller.Context.CaPem, client.Storage.FetchCaCertificate("localhost"));
+        }
+
+        [Fact]
+        public void WrongPasswordShowsTheProviderTextAndLeavesNoTokens()
+        {
+            var client = new ControllerClient();
+            var e = Assert.Throws<ErrorMessageException>(() => client.SignIn(_controller, "Local", "alice", "nope"));
+
+            Assert.Equal(DisplayMessages.InvalidPassword, e.Message);
+            Assert.Null(client.Tokens.ClaimsToken);
+            Assert.Null(client.Certificates.VpnCertificate);
+        }
+
+        [Fact]
+        public void FingerprintMismatchIsRefusedAndTheCaIsNotPinned()
+        {
+            var client = new ControllerClient();
+            var e = Assert.Throws<ErrorMessageException>(() =>
+                client.LoginApi.InitializeController(_controller.Url, new string('0', 64), "Local", out _, out _));
+            Assert.Equal(DisplayMessages.InvalidCertificateError, e.Message);
+            Assert.Null(client.Storage.FetchCaCertificate("localhost"));
+
+            client.SignIn(_controller, "Local", "alice", "alice-pw");
+            Assert.NotNull(client.Tokens.ClaimsToken);
+        }
+
+        [Fact]
+        public void HostWithoutTheApiIsNotAController()
+        {
+            var client = new ControllerClient();
+            var url = new ControllerUrl(new Uri(_controller.Context.ControllerUrl + "/portal"));
+            var e = Assert.Throws<ErrorMessageException>(() =>
+                client.LoginApi.InitializeController(url, _controller.Context.CaFingerprint, "Local", out _, out _));
+            Assert.Equal(DisplayMessages.NotAController, e.Message);
+        }
+
+        [Fact]
+        public void UnknownIdentityProviderIsReported()
+        {
+            var client = new ControllerClient();
+            var e = Assert.Throws<ErrorMessageException>(() =>
+                client.LoginApi.InitializeController(_controller.Url, _controller.Context.CaFingerprint, "Nobody", out _, out _));
+            Assert.Equal(DisplayMessages.InvalidIdentityProvider, e.Message);
+        }
+
+        [Fact]
+        public void ControllerOnAnOlderApiIsIncompatible()
+        {
+            using (var old = StandInController.With(c => c.ApiVersion = 2))
+            {
+                var e = Assert.Throws<ErrorMessageException>(() => new ControllerClient().LoginApi.InitializeController(
+                    old.Url, old.Context.CaFingerprint, "Local", out _, out _));
+                Assert.Equal(DisplayMessages.ApiIncompatibleError, e.Message);
+            }
+        }
+
+        [Fact]
+        public void UserWithoutSitesOrBeyondTheLicenceCannotSignIn()
+        {
+            var e = Assert.Throws<ErrorMessageException>(() => new ControllerClient().SignIn(_controller, "Local", "carol", "carol-pw"));
+            Assert.Equal(DisplayMessages.NoEntitlementToken, e.Message);
+
+            using (var full = StandInController.With(c => c.LicenseLimit = 0))
+            {
+                e = Assert.Throws<ErrorMessageException>(() => new ControllerClient().SignIn(full, "Local", "dave", "dave-pw"));
+                Assert.Equal(DisplayMessages.LicenseError, e.Message);
+            }
+        }
+
+        [Fact]
+        public void NewDeviceIsOnBoardedWithTotpOnceThenSignsInDirectly()
+        {
+            var client = new ControllerClient("device-onboarding");
+            var onBoarding = Assert.Throws<OnBoardingOtpException>(() => client.SignIn(_controller, "OnBoarding", "alice", "alice-pw"));
+            Assert.Equal("alice", onBoarding.Username);
+
+            var loginData = new LoginData { ControllerUrl = _controller.Url, IdentityProvider = FindProvider(client, "OnBoarding") };
+            ((CredentialProvider) loginData.IdentityProvider).Credentials = new Credentials("alice", "alice-pw");
+            Assert.Throws<OnBoardingOtpException>(() => client.LoginApi.Login(loginData, new AuthenticationDisplayMessages("")));
+            var seed = Assert.IsType<OtpSeedWithTimeout>(client.LoginApi.InitializeOnBoardingOtpSeed());
+            Assert.Equal("JBSWY3DPEHPK3PXP", seed.Secret);
+            loginData.OnBoardingOtpSeed = seed;
+
+            var canceled = false;
+            var wrong = Assert.Throws<ErrorMessageException>(() => client.LoginApi.LoginWithOnBoardingOtp(loginData, "000000", ref canceled));
+            Assert.Equal(DisplayMessages.InvalidOtp, wrong.Message);
+            client.LoginApi.LoginWithOnBoardingOtp(loginData, Totp.Code(seed.Secret, DateTimeOffset.UtcNow.ToUnixTimeSeconds()), ref canceled);
+            Assert.NotNull(client.Certificates.VpnCertificate);
+
+            // The stored cookie spares the second factor on this device.
+            client.SignIn(_controller, "OnBoarding", "alice", "alice-pw");
+            Assert.Equal("alice", client.Tokens.ClaimsToken.Info.Username);
+        }
+
+        [Fact]
+        public void OtpRemedyAddsItsClaimAndMapsRefusals()
+        {
+            var client = new ControllerClient();
+            var loginData = client.SignIn(_controller, "Local", "alice", "alice-pw");
+            var remedy = new RemedyProperties("mfa", Guid.Empty, "MFA");
+            var canceled = false;
+
+            var wrong = Assert.Throws<ErrorMessageException>(() =>
+                client.Api.ValidateOtp(loginData.IdentityProvider, new OtpRequestInformation { RemedyProperties = remedy, Otp = "000000" }, ref canceled));
+            Assert.Equal(DisplayMessages.InvalidOtp, wrong.Message);
+            Assert.Equal("Invalid one-time password", wrong.ExtraMessage);
+
+            var code = Totp.Code("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            client.Api.ValidateOtp(loginData.IdentityProvider, new OtpRequestInformation { RemedyProperties = remedy, Otp = code }, ref canceled);
+            Assert.Equal(new[] { "mfa" }, client.Tokens.ClaimsToken.Info.Claims);
+
+            // bob does not approve pushes.
+            var bob = new ControllerClient();
+            var bobData = bob.SignIn(_controller, "Local", "bob", "bob-pw");
+            var push = Assert.Throws<ErrorMessageException>(() => bob.Api.ValidateOtp(bobData.IdentityProvider,
+                new OtpRequestInformation { RemedyProperties = remedy, Push = true, SendPassword = true }, ref canceled));
+            Assert.Equal(DisplayMessages.AdditionalAuthenticationFailed, push.Message);
+        }
+
+        [Fact]
+        public void PasswordRemedyAddsItsClaimOrReportsTheWrongPassword()
+        {
+            var client = new ControllerClient();
+            client.SignIn(_controller, "Local", "alice", "alice-pw");
+            var remedy = new RemedyProperties("pw", Guid.Empty, "Password");
+
+            Assert.False(client.Api.ValidateEnterPassword(new EnterPasswordInfo { RemedyProperties = remedy, Password = "x" }, out var error));
+            Assert.Equal(DisplayMessages.InvalidPassword, error.Message);
+            Assert.True(client.Api.ValidateEnterPassword(new EnterPasswordInfo { RemedyProperties = remedy, Password = "alice-pw" }, out error));
+            Assert.Contains("pw", client.Tokens.ClaimsToken.Info.Claims);
+        }
+
+        private static IdentityProvider FindProvider(ControllerClient client, string name)
+        {
+            return client.Api.FetchIdentityProviderByDisplayName(name);
+        }
+    }
+}
