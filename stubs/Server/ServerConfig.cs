@@ -83,6 +83,9 @@ namespace Stubs.Server
         public List<string> Routes { get; set; } = new List<string>();
         public List<string> ExcludedRoutes { get; set; } = new List<string>();
         public bool EntitlementBasedRouting { get; set; }
+        /// <summary>The client's addresses inside the site (entitlement token site "ip4", "ip6").</summary>
+        public string Ip4 { get; set; }
+        public string Ip6 { get; set; }
         public List<RemedyConfig> Remedies { get; set; } = new List<RemedyConfig>();
         public List<GatewayConfig> Gateways { get; set; } = new List<GatewayConfig>();
         /// <summary>Apps the site's gateways publish (app-update params: app id → { name, url }).</summary>

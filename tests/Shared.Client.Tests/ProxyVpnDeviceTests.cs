@@ -106,7 +106,9 @@ namespace Shared.Client.Tests
             }
         }
 
-        private IntPtr Proxy => (IntPtr)typeof(ProxyVpnDevice).GetField("_proxyPtr", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_device);
+        internal static IntPtr ProxyOf(ProxyVpnDevice device) => (IntPtr)typeof(ProxyVpnDevice).GetField("_proxyPtr", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device);
+
+        private IntPtr Proxy => ProxyOf(_device);
 
         private static int Tunnels(GatewayServer server, string gateway) => server.Connections.TryGetValue(gateway, out var c) ? c.Count : 0;
 

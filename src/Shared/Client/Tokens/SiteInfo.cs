@@ -25,5 +25,15 @@ namespace Shared.Client.Tokens
         public List<string> ExcludedRoutes { get; set; } = new List<string>();
 
         public bool EntitlementBasedRouting { get; set; }
+
+        /// <summary>
+        /// The client's IPv4 address inside the site; null when it has none.
+        /// </summary>
+        public string Ip4 { get; set; }
+
+        /// <summary>
+        /// The client's IPv6 address inside the site; null when it has none.
+        /// </summary>
+        public string Ip6 { get; set; }
     }
 }
