@@ -202,7 +202,7 @@ namespace Shared.Client.Tests
             await ui.Rpc.InvokeAsync<JToken>("activateUserAction", "r1");
             await ui.WaitForState(s => s["data"]["activeAction"]?["Id"]?.ToString() == "r1");
             await ui.Rpc.InvokeAsync<JToken>("deactivateUserAction", "r1");
-            await ui.WaitForState(s => s["data"]["activeAction"].Type == JTokenType.Null);
+            await ui.WaitForState(s => s["data"]["activeAction"] == null || s["data"]["activeAction"].Type == JTokenType.Null);
         }
 
         [Fact]
@@ -249,13 +249,16 @@ namespace Shared.Client.Tests
                 Rpc.StartListening();
             }
 
+            /// <summary>
+            /// Waits until the latest pushed state matches.
+            /// </summary>
             public async Task WaitForState(Func<JToken, bool> match)
             {
                 for (var i = 0; i < 100; i++)
                 {
                     lock (_states)
                     {
-                        if (_states.Any(match))
+                        if (_states.Count > 0 && match(_states[^1]))
                         {
                             return;
                         }
