@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Shared.Base.Api.Helpers;
 using Shared.Base.Stream.Interfaces;
@@ -62,10 +63,9 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
             CleanUp();
             Log.Info(_debugName.CreateCallerLog($"Opening the control channel to '{_gatewayName}' ({_controlChannelUrl})."));
 
-            // Throws IOException while the site's tunnel is not up.
-            var communication = _vpnCommunicationFactory.Create(_siteId);
-            var handler = new JTokenMessageHandler(message => communication.Send(message.ToString(Newtonsoft.Json.Formatting.None)));
-            communication.OnMessage += message => handler.Receive(JToken.Parse(message));
+            var communication = _vpnCommunicationFactory.Create(_siteId, _gatewayName, _controlChannelUrl);
+            var handler = new JTokenMessageHandler(message => communication.Send(message.ToString(Formatting.None)));
+            communication.OnMessageReceived += message => handler.Receive(JToken.Parse(message));
             communication.OnClosed += handler.Complete;
 
             var receiver = new ControlChannelReceiver(_debugName, _remedyConsumer, _tokenProvider);

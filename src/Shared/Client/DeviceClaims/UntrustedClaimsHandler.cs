@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Debug;
 
@@ -15,8 +16,10 @@ namespace Shared.Client.DeviceClaims
     /// Keeps the device scripts the controller names (downloading the missing or changed ones) and makes the
     /// claims: each on-demand claim's value, and "script.&lt;name&gt;" = checksum of the script held.
     /// </summary>
-    public class UntrustedClaimsHandler : IUntrustedClaimsHandler
+    public class UntrustedClaimsHandler : IUntrustedClaimsHandler, IUntrustedClaimsTokenConsumer
     {
+        public event Action<UntrustedClaimsToken> OnUntrustedClaimsTokenUpdated;
+
         private readonly Dictionary<string, string> _scripts = new Dictionary<string, string>();
 
         public UntrustedClaimsToken UntrustedClaimsToken { get; private set; }
@@ -57,6 +60,7 @@ namespace Shared.Client.DeviceClaims
                 claims["script." + name] = _scripts.TryGetValue(name, out var content) ? Checksum(content) : null;
             }
             UntrustedClaimsToken = new UntrustedClaimsToken(claims);
+            OnUntrustedClaimsTokenUpdated?.Invoke(UntrustedClaimsToken);
         }
 
         private static string Checksum(string content)
