@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Login;
@@ -10,6 +14,7 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
+using Shared.Http.Exceptions;
 using Stubs.Server;
 using Xunit;
 
@@ -173,6 +178,45 @@ namespace Shared.Client.Tests
             Assert.Equal(DisplayMessages.InvalidPassword, error.Message);
             Assert.True(client.Api.ValidateEnterPassword(new EnterPasswordInfo { RemedyProperties = remedy, Password = "alice-pw" }, out error));
             Assert.Contains("pw", client.Tokens.ClaimsToken.Info.Claims);
+        }
+
+        [Fact]
+        public void SamlSignInGoesThroughTheIdentityProvidersPage()
+        {
+            var client = new ControllerClient();
+            client.LoginApi.InitializeController(_controller.Url, _controller.Context.CaFingerprint, "Saml", out var provider, out _);
+            var loginData = new LoginData { ControllerUrl = _controller.Url, IdentityProvider = provider };
+            var messages = new AuthenticationDisplayMessages(provider.AuthenticationFailureMessage);
+            var redirect = Assert.Throws<HttpSeeOtherException>(() => client.LoginApi.Login(loginData, messages));
+            Assert.Equal(redirect.Location, provider.SeeOtherLocation);
+
+            // The user signs in on that page, which hands back the token URL.
+            using (var browser = new HttpClient(new HttpClientHandler
+                       { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator }))
+            {
+                var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "alice", ["password"] = "alice-pw" });
+                var page = browser.PostAsync(redirect.Location, form).Result.Content.ReadAsStringAsync().Result;
+                ((SamlProvider) provider).SamlToken = Regex.Match(page, "token=([^\"]+)").Groups[1].Value;
+            }
+            client.LoginApi.Login(loginData, messages);
+
+            Assert.Equal("alice", client.Tokens.ClaimsToken.Info.Username);
+            Assert.Null(((SamlProvider) provider).SamlToken);
+        }
+
+        [Fact]
+        public void CertificateSignInWithACertificateTheControllerIssued()
+        {
+            var holder = new ControllerClient();
+            holder.SignIn(_controller, "Local", "bob", "bob-pw");
+            var client = new ControllerClient();
+            client.LoginApi.InitializeController(_controller.Url, _controller.Context.CaFingerprint, "Certificate", out var provider, out _);
+            ((ClientCertificateProvider) provider).SignedData = SignedData.Create(holder.Certificates.VpnCertificate);
+
+            client.LoginApi.Login(new LoginData { ControllerUrl = _controller.Url, IdentityProvider = provider },
+                new AuthenticationDisplayMessages(provider.AuthenticationFailureMessage));
+
+            Assert.Equal("bob", client.Tokens.ClaimsToken.Info.Username);
         }
 
         private static IdentityProvider FindProvider(ControllerClient client, string name)
