@@ -169,7 +169,7 @@ namespace Stubs.Server
                 {
                     parameters["claimSuffix"] = remedy.ClaimSuffix;
                     parameters["name"] = _site.Name;
-                    parameters["providerId"] = (_context.Config.IdentityProviders.FirstOrDefault()?.Id ?? Guid.Empty).ToString();
+                    parameters["providerId"] = remedy.ProviderId.ToString();
                 }
                 Notify(remedy.Type == "otp" ? "otp-authentication" : remedy.Type == "password" ? "password-authentication" : remedy.Type, parameters);
             }

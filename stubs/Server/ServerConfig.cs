@@ -107,5 +107,7 @@ namespace Stubs.Server
         /// <summary>Claim the claims token must carry for the site; the remedy's answer earns it.</summary>
         public string ClaimSuffix { get; set; }
         public string Message { get; set; }
+        /// <summary>Identity provider named in otp and password remedies (OTP seed, password check).</summary>
+        public Guid ProviderId { get; set; }
     }
 }

@@ -43,7 +43,17 @@ namespace Shared.Client.Logic.Components.Sites
 
         public void SynchronizeSites(Types.Sites sites, Time currentTime)
         {
-            var siteNames = sites?.Statuses.Keys.ToList() ?? new List<string>();
+            // The device changes the statuses under this lock.
+            var hosts = new Dictionary<string, string>();
+            if (sites != null)
+            {
+                lock (sites)
+                {
+                    hosts = sites.Statuses.ToDictionary(status => status.Key, status => status.Value?.Host);
+                }
+            }
+
+            var siteNames = hosts.Keys.ToList();
 
             foreach (var removed in _gatewayLogics.Keys.Except(siteNames).ToList())
             {
@@ -58,7 +68,7 @@ namespace Shared.Client.Logic.Components.Sites
                 _gatewayLogics.TryGetValue(siteName, out var gatewayLogic);
                 if (gatewayLogic == null)
                 {
-                    gatewayLogic = CreateGatewayLogic(siteName, sites.Statuses[siteName]?.Host);
+                    gatewayLogic = CreateGatewayLogic(siteName, hosts[siteName]);
                     _gatewayLogics[siteName] = gatewayLogic;
                 }
 

@@ -12,6 +12,7 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Debug;
 using Shared.Extensions;
+using Shared.Vpn;
 using StreamJsonRpc;
 
 namespace Shared.Client.Logic.Components.ControlChannel.Factory
@@ -33,6 +34,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
         private readonly string _debugName;
         private readonly ITextMessageCommunicationFactory _vpnCommunicationFactory;
         private readonly IRemedyConsumer _remedyConsumer;
+        private readonly ISiteStatusProvider _siteStatusProvider;
         private readonly ITokenProvider _tokenProvider;
         private readonly string _controlChannelUrl;
 
@@ -49,6 +51,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
             _debugName = debugName;
             _vpnCommunicationFactory = vpnCommunicationFactory;
             _remedyConsumer = remedyConsumer;
+            _siteStatusProvider = siteStatusProvider;
             _tokenProvider = tokenProvider;
             _controlChannelUrl = controlChannelUrl;
         }
@@ -58,6 +61,11 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
             if (_apiVersion < MinApiVersion || _apiVersion > MaxApiVersion)
             {
                 throw new ApiVersionIncompatibleException($"Gateway '{_gatewayName}' speaks API version {_apiVersion}.");
+            }
+
+            if (!IsSiteUp())
+            {
+                throw new IOException($"The tunnel of site '{_siteId}' is not up.");
             }
 
             CleanUp();
@@ -76,6 +84,20 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
             _communication = communication;
             _receiver = receiver;
             return new ControlChannelClient(rpc, receiver, _apiVersion, _debugName);
+        }
+
+        private bool IsSiteUp()
+        {
+            var sites = _siteStatusProvider.Sites;
+            if (sites == null)
+            {
+                return false;
+            }
+
+            lock (sites)
+            {
+                return sites.Statuses.TryGetValue(_siteId, out var status) && status?.Status == nameof(VpnSiteStatus.Up);
+            }
         }
 
         public void CleanUp()
