@@ -39,6 +39,9 @@ namespace Stubs.Server
             _send = send;
         }
 
+        /// <summary>Id (jti) of the claims token the session holds; null without a session.</summary>
+        public string ClaimsTokenId => (string) _claims?["jti"];
+
         /// <summary>Registers the typed commands that reach the clients through their control channels.</summary>
         public static void RegisterCommands(ServerContext context)
         {
@@ -46,12 +49,12 @@ namespace Stubs.Server
             {
                 context.RevokedTokenIds[words[1]] = true;
                 var timeLeft = words.Length > 2 ? int.Parse(words[2]) : 0;
-                foreach (var session in Sessions.Keys.Where(s => s.Holds(words[1])))
+                foreach (var session in Sessions.Keys.Where(s => s._context == context && s.Holds(words[1])))
                     session.Notify("token-revocation", new JsonObject { ["id"] = words[1], ["reason"] = "Revoked by an administrator", ["timeLeft"] = timeLeft });
             };
             context.Commands["remove-session"] = words =>
             {
-                foreach (var session in Sessions.Keys.Where(s => (string) s._claims?["sub"] == words[1]))
+                foreach (var session in Sessions.Keys.Where(s => s._context == context && (string) s._claims?["sub"] == words[1]))
                 {
                     session.Dispose();
                     session.Notify("session-removed", new JsonObject { ["reason"] = "Removed by an administrator" });
@@ -59,7 +62,7 @@ namespace Stubs.Server
             };
             context.Commands["message"] = words =>
             {
-                foreach (var session in Sessions.Keys)
+                foreach (var session in Sessions.Keys.Where(s => s._context == context))
                     session.Notify("display-message", new JsonObject { ["message"] = string.Join(' ', words.Skip(1)), ["actionIdentifier"] = Guid.NewGuid().ToString() });
             };
         }

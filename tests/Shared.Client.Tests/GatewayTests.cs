@@ -1,0 +1,229 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Shared.Base.Types;
+using Shared.Client.Logic;
+using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.Sites;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Tokens;
+using Shared.Proxy;
+using Stubs.Server;
+using Xunit;
+
+namespace Shared.Client.Tests
+{
+    /// <summary>
+    /// The gateways' control channels as the program joins them: SitesLogic → GatewayLogic →
+    /// ControlChannelClient → VPN device → stand-in gateway, with alice signed in at the stand-in
+    /// controller and the gateways' prompts going to the user-action lifecycle and the ActionCenter.
+    /// </summary>
+    public sealed class GatewayTests : IDisposable
+    {
+        private readonly ControllerClient _client = new ControllerClient();
+        private readonly ProxyVpnDevice _device = new ProxyVpnDevice();
+        private readonly ActionCenter _center = new ActionCenter(new DummyShortcutHandler(), ClientType.Desktop);
+        private StandInController _controller;
+        private GatewayServer _gateways;
+        private SiteStatusProvider _status;
+        private UserActionLifeCycleLogic _lifecycle;
+        private SitesLogic _sites;
+        private ClientAppLogic _apps;
+
+        public void Dispose()
+        {
+            _apps?.Dispose();
+            _sites?.Dispose();
+            _device.Logout();
+            _gateways?.Stop();
+            _controller?.Dispose();
+        }
+
+        private ServerContext Context => _controller.Context;
+
+        private List<IAction> Pending => _center.GetPendingConsumerActions();
+
+        /// <summary>
+        /// Stand-in (server.json, changed by configure) on free ports, alice signed in, both her
+        /// sites deployed to the device, and the logics created as BusinessLogic creates them.
+        /// </summary>
+        private void Start(Action<ServerConfig> configure = null)
+        {
+            _controller = StandInController.With(config =>
+            {
+                config.Sites.ForEach(site => site.Gateways.ForEach(gateway => gateway.Port = 0));
+                configure?.Invoke(config);
+            });
+            _gateways = GatewayServer.Start(Context);
+            GatewayRpc.RegisterCommands(Context);
+            var loginData = _client.SignIn(_controller, "Local", "alice", "alice-pw");
+
+            _status = new SiteStatusProvider(_device);
+            _device.Deploy(ProxyVpnDeviceTests.Deployment(Context.Config), ProxyVpnDeviceTests.P12(Context), Context.CaPem);
+            _lifecycle = new UserActionLogicFactory(_center, _client.Api).Create(loginData.IdentityProvider);
+            _sites = new SitesLogicFactory(new VpnTextMessageCommunicationFactory(_device), new TimeoutSettings(), _client.Tokens,
+                _client.DeviceClaims, _client.Certificates).Create(_status, _lifecycle);
+            _apps = new ClientAppsFactory(_center).Create(_sites, _lifecycle);
+            _apps.ParseEntitlementToken(_client.Tokens.AuthorizationData.SiteEntitlements);
+        }
+
+        /// <summary>
+        /// Runs the logics' ticks until the condition holds.
+        /// </summary>
+        private void TickUntil(Func<bool> condition, int seconds = 20)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out");
+                _lifecycle.Process();
+                _sites.SynchronizeSites(_status.Sites, Time.GetTimeInSecondsSinceStart());
+                _apps.Process();
+                Thread.Sleep(50);
+            }
+        }
+
+        private bool AllSitesConnected()
+        {
+            var sites = _sites.GetSites();
+            return sites.Count == 2 && sites.All(site => site.Connected);
+        }
+
+        private void Command(string line)
+        {
+            Context.Commands[line.Split(' ')[0]](line.Split(' '));
+        }
+
+        /// <summary>
+        /// The stand-in's control channel of the site's tunnel.
+        /// </summary>
+        private GatewayRpc Session(string site)
+        {
+            var gateways = Context.Config.Sites.Single(s => s.Name == site).Gateways.Select(gateway => gateway.Name);
+            return _gateways.Connections.Where(c => gateways.Contains(c.Key)).SelectMany(c => c.Value.Keys).Single().Rpc;
+        }
+
+        [Fact]
+        public void SitesSignIn_AndTheAnsweredOtpRemedyReachesTheGateway()
+        {
+            Start();
+            TickUntil(() => AllSitesConnected() && Pending.OfType<OtpAction>().Any());
+            Assert.Equal(_client.Tokens.ClaimsToken.Info.TokenId, Session("Site A").ClaimsTokenId);
+
+            var otp = Pending.OfType<OtpAction>().Single();
+            otp.Otp = Totp.Code(otp.Secret, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            otp.Submit();
+            TickUntil(() => Pending.Count == 0 && _client.Tokens.ClaimsToken.Info.Claims.Contains("mfa"));
+
+            // update-tokens hands the gateway the claims token the answer earned.
+            TickUntil(() => Session("Site A").ClaimsTokenId == _client.Tokens.ClaimsToken.Info.TokenId);
+            Assert.True(AllSitesConnected());
+            Assert.Empty(Pending);
+        }
+
+        [Fact]
+        public void GatewayPromptsBecomeUserActions()
+        {
+            Start(config => config.Sites[1].Remedies.AddRange(new[]
+            {
+                new RemedyConfig { Type = "password", ClaimSuffix = "pw", Message = "Password again", ProviderId = config.IdentityProviders[0].Id },
+                new RemedyConfig { Type = "reason", ClaimSuffix = "why", Message = "Why?" }
+            }));
+            TickUntil(() => Pending.Count == 3);
+            Command("message Maintenance tonight");
+
+            TickUntil(() => Pending.OfType<DisplayMessageAction>().Any());
+            Assert.Single(Pending.OfType<OtpAction>());
+            Assert.Single(Pending.OfType<EnterPasswordCredentialsAction>());
+            Assert.Single(Pending.OfType<ReasonAction>());
+        }
+
+        public static IEnumerable<object[]> Notices => new[]
+        {
+            new object[] { "renewal", (Func<TokenProvider, bool>) (tokens => tokens.ClaimsTokenValidity == TokenValidity.NeedsRefresh) },
+            new object[] { "remove-session alice", (Func<TokenProvider, bool>) (tokens => tokens.ClaimsTokenValidity == TokenValidity.Expired) },
+            new object[] { "revoke-token {entitlement} 30", (Func<TokenProvider, bool>) (tokens => tokens.EntitlementTokensValidity == TokenValidity.NeedsRefresh) }
+        };
+
+        [Theory]
+        [MemberData(nameof(Notices))]
+        public void TokenNoticesReachTheTokenProvider(string notice, Func<TokenProvider, bool> marked)
+        {
+            // A claims token this short-lived is due for its renewal notice at once.
+            Start(config => config.TokenLifetimeSeconds = notice == "renewal" ? 30 : 3600);
+            TickUntil(AllSitesConnected);
+            if (notice != "renewal")
+            {
+                Command(notice.Replace("{entitlement}", _client.Tokens.GetEntitlementToken("Site B").TokenId));
+            }
+
+            TickUntil(() => marked(_client.Tokens));
+        }
+
+        public static IEnumerable<object[]> Rejections => new[]
+        {
+            new object[] { "claims-invalid", TokenValidity.NeedsRefresh, TokenValidity.Valid },
+            new object[] { "claims-revoked", TokenValidity.Expired, TokenValidity.Expired },
+            new object[] { "entitlement-revoked", TokenValidity.Valid, TokenValidity.Expired }
+        };
+
+        [Theory]
+        [MemberData(nameof(Rejections))]
+        public void RejectedLoginMarksTheTokenForTheController(string rejection, TokenValidity claims, TokenValidity entitlements)
+        {
+            Start();
+            var tokens = _client.Tokens;
+            if (rejection == "claims-invalid")
+            {
+                var token = tokens.ClaimsToken.Token;
+                tokens.ClaimsToken = TokenParser.ParseClaimsToken(token.Substring(0, token.LastIndexOf('.') + 1) + "AAAA");
+            }
+            else
+            {
+                Context.RevokedTokenIds[rejection == "claims-revoked" ? tokens.ClaimsToken.Info.TokenId : tokens.GetEntitlementToken("Site B").TokenId] = true;
+            }
+
+            TickUntil(() => tokens.ClaimsTokenValidity == claims && tokens.EntitlementTokensValidity == entitlements);
+            Assert.False(_sites.GetSites().Single(site => site.Name == "Site B").Connected);
+        }
+
+        [Fact]
+        public void TokenUpdateWithoutSession_LogsInAgain()
+        {
+            Start();
+            TickUntil(AllSitesConnected);
+            var session = Session("Site B");
+            session.Dispose();
+
+            // The next token goes out with update-tokens; the gateway's NoSession makes the client log in again.
+            _client.Tokens.ClaimsToken = _client.Tokens.ClaimsToken;
+            TickUntil(() => session.ClaimsTokenId == _client.Tokens.ClaimsToken.Info.TokenId);
+        }
+
+        [Fact]
+        public void PublishedAppsReachTheActionCenter_AndTheTriggeredOneLaunches()
+        {
+            Start();
+            var launched = new List<string>();
+            _center.OnAppShortcutLaunched += (uri, source, handled) => launched.Add(uri);
+            TickUntil(() => _center.AppShortcutStore.Apps.Count == 2);
+            Assert.Equal(new[] { "SSH", "Wiki" }, _center.AppShortcutStore.Apps.Select(app => app.Name).OrderBy(name => name));
+
+            _center.AppTriggered("wiki-a");
+            _center.AppCanceled();
+            var second = DateTime.UtcNow.AddSeconds(1);
+            TickUntil(() => AllSitesConnected() && DateTime.UtcNow > second);
+            Assert.Empty(launched);
+
+            _center.AppTriggered("wiki-a");
+            TickUntil(() => launched.Count == 1);
+            Assert.Equal("https://wiki.a.corp.example/", launched[0]);
+        }
+    }
+}
