@@ -240,7 +240,7 @@ namespace Stubs.Server
         {
             var provider = Provider(body);
             var user = Authenticate(body);
-            if (!SecondFactor(provider.OnBoarding, user, (string) body["otp"]))
+            if (!SecondFactor(provider.OnBoarding, user, (string) body["otp"], (string) body["state"]))
             {
                 throw new HttpError(401, "Second factor not accepted");
             }
@@ -253,10 +253,14 @@ namespace Stubs.Server
             return AuthenticationResponse(user, cookie);
         }
 
-        private bool SecondFactor(string kind, UserConfig user, string otp)
+        /// <summary>Radius: a code from the user's TOTP seed, answered with the state of a challenge made for that user.</summary>
+        private bool SecondFactor(string kind, UserConfig user, string otp, string state)
         {
             switch (kind)
             {
+                case "Radius":
+                    var challenge = _context.ReadToken(state);
+                    return (string) challenge?["sub"] == user.Name && challenge["radius"] != null && Totp.Verify(user.TotpSeed, otp);
                 case "Push":
                     return user.Push;
                 case "Fido2":
@@ -272,6 +276,11 @@ namespace Stubs.Server
             {
                 case "Push":
                     return new JsonObject { ["type"] = "push", ["sendPassword"] = false, ["timeout"] = 60 };
+                case "Radius":
+                    var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                    var state = _context.SignToken(new JsonObject
+                        { ["jti"] = Guid.NewGuid().ToString(), ["sub"] = user.Name, ["radius"] = true, ["iat"] = now, ["exp"] = now + 120 });
+                    return new JsonObject { ["type"] = "radius", ["state"] = state, ["message"] = "Enter the code from your authenticator." };
                 case "Fido2":
                     return new JsonObject { ["type"] = "fido2", ["pinRequired"] = user.Fido2Pin != null, ["timeout"] = 60 };
                 default:
@@ -301,8 +310,8 @@ namespace Stubs.Server
             bool accepted;
             if (otp)
             {
-                var kind = (bool?) body["push"] == true ? "Push" : (bool?) body["fido2"] == true ? "Fido2" : "Totp";
-                accepted = SecondFactor(kind, user, (string) body["otp"]);
+                var kind = body["state"] != null ? "Radius" : (bool?) body["push"] == true ? "Push" : (bool?) body["fido2"] == true ? "Fido2" : "Totp";
+                accepted = SecondFactor(kind, user, (string) body["otp"], (string) body["state"]);
             }
             else if (!string.IsNullOrEmpty((string) body["samlToken"])) accepted = SamlUser((string) body["samlToken"]) == user;
             else if (body["signedData"] != null) accepted = CertificateUser(body["signedData"]) == user;

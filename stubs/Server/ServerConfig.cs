@@ -52,7 +52,7 @@ namespace Stubs.Server
         public string Name { get; set; }
         /// <summary>Credentials, Saml or Certificate.</summary>
         public string Type { get; set; }
-        /// <summary>Second factor asked of a new device: null (none), Totp, Push or Fido2.</summary>
+        /// <summary>Second factor asked of a new device: null (none), Totp, Push, Fido2 or Radius.</summary>
         public string OnBoarding { get; set; }
     }
 

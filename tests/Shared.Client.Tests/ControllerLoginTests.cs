@@ -143,6 +143,21 @@ namespace Shared.Client.Tests
         }
 
         [Fact]
+        public void RefusedRadiusAnswerAsksForANewChallenge()
+        {
+            var client = new ControllerClient("device-radius");
+            Assert.Throws<OnBoardingOtpException>(() => client.SignIn(_controller, "Radius", "bob", "bob-pw"));
+            var loginData = new LoginData { OnBoardingOtpSeed = client.LoginApi.InitializeOnBoardingOtpSeed() };
+            Assert.NotNull(Assert.IsType<RadiusChallenge>(loginData.OnBoardingOtpSeed).State);
+
+            var canceled = false;
+            var refused = Assert.Throws<RadiusReinitializeException>(() => client.LoginApi.LoginWithOnBoardingOtp(loginData, "000000", ref canceled));
+            Assert.Equal("Second factor not accepted", refused.Reason);
+            client.LoginApi.LoginWithOnBoardingOtp(loginData, Totp.Code("KRSXG5CTMVRXEZLU", DateTimeOffset.UtcNow.ToUnixTimeSeconds()), ref canceled);
+            Assert.Equal("bob", client.Tokens.ClaimsToken.Info.Username);
+        }
+
+        [Fact]
         public void OtpRemedyAddsItsClaimAndMapsRefusals()
         {
             var client = new ControllerClient();

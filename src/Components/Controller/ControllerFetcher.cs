@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Security;
 using System.Security.Authentication;
 using System.Security.Cryptography;
@@ -257,7 +256,8 @@ namespace Shared.Client.Logic.Components.Controller
                 request.Headers.Accept.ParseAdd($"application/vnd.sdp.v{_apiVersion}+json");
                 if (claimsToken != null)
                 {
-                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", claimsToken.Token);
+                    var header = new AuthorizationHeader { Authorization = "Bearer " + claimsToken.Token };
+                    request.Headers.TryAddWithoutValidation("Authorization", header.Authorization);
                 }
                 if (body != null)
                 {
