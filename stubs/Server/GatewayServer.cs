@@ -31,7 +31,7 @@ namespace Stubs.Server
         public ConcurrentDictionary<string, ConcurrentDictionary<GatewayConnection, bool>> Connections { get; } =
             new ConcurrentDictionary<string, ConcurrentDictionary<GatewayConnection, bool>>();
 
-        public TimeSpan PingInterval { get; set; } = TimeSpan.FromSeconds(30);
+        internal static readonly TimeSpan PingInterval = TimeSpan.FromSeconds(30);
 
         private GatewayServer(ServerContext context)
         {
@@ -293,7 +293,7 @@ namespace Stubs.Server
         /// <summary>Reads the tunnel until it ends, pinging the client and closing it when PONGs stop.</summary>
         internal void Run()
         {
-            using (new Timer(_ => KeepAlive(), null, _server.PingInterval, _server.PingInterval))
+            using (new Timer(_ => KeepAlive(), null, GatewayServer.PingInterval, GatewayServer.PingInterval))
             {
                 var header = new byte[4];
                 while (true)
@@ -311,7 +311,7 @@ namespace Stubs.Server
 
         private void KeepAlive()
         {
-            if (DateTime.UtcNow - _lastPong > 3 * _server.PingInterval)
+            if (DateTime.UtcNow - _lastPong > 3 * GatewayServer.PingInterval)
             {
                 ServerContext.Log($"Gateway {Gateway.Name}: no PONG, closing the tunnel");
                 Close();
