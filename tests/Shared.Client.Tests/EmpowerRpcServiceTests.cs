@@ -26,7 +26,7 @@ namespace Shared.Client.Tests
     /// </summary>
     public class EmpowerRpcServiceTests : IDisposable
     {
-        private const string ProfileUrl = "https://127.0.0.1:8443/?idp=local&fingerprint=AB%3ACD&name=Office";
+        private const string ProfileUrl = "sdp://127.0.0.1:8443/?fingerprint=AB%3ACD&provider=local&name=Office";
 
         private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         private readonly ActionCenter _actionCenter;
