@@ -23,6 +23,8 @@ namespace Shared.Client.Resources
 
         public static string InvalidPassword => I18NHelper.Localize(nameof(InvalidPassword));
 
+        public static string InvalidProfileUrl => I18NHelper.Localize(nameof(InvalidProfileUrl));
+
         public static string LicenseError => I18NHelper.Localize(nameof(LicenseError));
 
         public static string LoginFailed => I18NHelper.Localize(nameof(LoginFailed));

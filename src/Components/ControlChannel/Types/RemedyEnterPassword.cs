@@ -1,0 +1,12 @@
+using Shared.Client.Logic.Components.UserAction.Types;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Types
+{
+    public class RemedyEnterPassword : Remedy
+    {
+        public RemedyEnterPassword(string message, RemedyProperties remedyProperties, string actionIdentifier)
+            : base(message, remedyProperties, actionIdentifier)
+        {
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.IdentityProviders;
+
+namespace Shared.Client.Logic.Components.UserAction
+{
+    /// <summary>
+    /// Makes the user-action lifecycle of one sign-in, with the identity provider it used.
+    /// </summary>
+    public class UserActionLogicFactory
+    {
+        private readonly IActionCenterProvider _actionCenter;
+        private readonly IRemedyActionHandler _remedyActionHandler;
+
+        public UserActionLogicFactory(IActionCenterProvider actionCenter, IRemedyActionHandler remedyActionHandler)
+        {
+            _actionCenter = actionCenter;
+            _remedyActionHandler = remedyActionHandler;
+        }
+
+        public UserActionLifeCycleLogic Create(IdentityProvider identityProvider)
+        {
+            return new UserActionLifeCycleLogic(_actionCenter, _remedyActionHandler, identityProvider);
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Shared.Client.Types
+{
+    public enum ClientType
+    {
+        Desktop,
+        Plap
+    }
+}
