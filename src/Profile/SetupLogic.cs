@@ -62,12 +62,12 @@ namespace Shared.Client.Logic.Profile
         }
 
         /// <summary>
-        /// Reads a profile URL: https://HOST:PORT/?idp=NAME&amp;fingerprint=FP[&amp;name=PROFILE]. The controller
-        /// URL is the URL without its query; the profile name defaults to the host.
+        /// Reads a profile URL: sdp://HOST:PORT/?fingerprint=FP&amp;provider=NAME[&amp;name=PROFILE]. The controller is
+        /// at https://HOST:PORT/; the profile name defaults to the host.
         /// </summary>
         public SetupProfile ParseProfileUrl(string profileUrl)
         {
-            if (!Uri.TryCreate(profileUrl, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps)
+            if (!Uri.TryCreate(profileUrl, UriKind.Absolute, out var uri) || uri.Scheme != "sdp")
             {
                 throw new ErrorMessageException(DisplayMessages.InvalidProfileUrl);
             }
@@ -76,9 +76,9 @@ namespace Shared.Client.Logic.Profile
             var profile = new SetupProfile
             {
                 Name = query["name"] ?? uri.Host,
-                Url = uri.GetLeftPart(UriPartial.Path),
+                Url = new UriBuilder(uri) { Scheme = Uri.UriSchemeHttps, Query = "" }.Uri.ToString(),
                 CaFingerprint = query["fingerprint"],
-                IdentityProviderName = query["idp"]
+                IdentityProviderName = query["provider"]
             };
             if (string.IsNullOrEmpty(profile.CaFingerprint) || string.IsNullOrEmpty(profile.IdentityProviderName))
             {

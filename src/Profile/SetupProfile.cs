@@ -28,6 +28,6 @@ namespace Shared.Client.Logic.Profile
         /// Holds only the name; the sign-in looks the provider up at the controller.
         /// </summary>
         [JsonIgnore]
-        public IdentityProvider IdentityProvider => new IdentityProvider(IdentityProviderName);
+        public IdentityProvider IdentityProvider => new IdentityProvider { Name = IdentityProviderName };
     }
 }

@@ -14,6 +14,7 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
+using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.Extensions;
 
@@ -194,7 +195,7 @@ namespace Shared.Client.Logic.Components.UserAction
             {
                 case CredentialProvider _:
                     return new RenewCredentialsAction(_identityProvider.Name);
-                case SamlIdentityProvider _:
+                case SamlProvider _:
                     return new RenewSamlTokenAction(_identityProvider.Name);
                 default:
                     return new RenewCertificateAction(_identityProvider.Name);
@@ -219,14 +220,15 @@ namespace Shared.Client.Logic.Components.UserAction
 
         private static void ApplySeed(OtpAction action, IOtpSeed seed)
         {
-            action.Secret = seed.Secret;
-            action.Barcode = seed.Barcode;
-            action.OtpUrl = seed.OtpAuthUrl;
+            var enrolment = seed as OtpSeedWithTimeout;
+            action.Secret = enrolment?.Secret;
+            action.Barcode = enrolment?.Barcode;
+            action.OtpUrl = enrolment?.OtpAuthUrl;
             action.Push = seed is PushOtp;
             action.SendPassword = (seed as PushOtp)?.SendPassword ?? false;
             action.FIDO2 = seed is FIDO2Otp;
             action.FIDO2PinRequired = (seed as FIDO2Otp)?.PinRequired ?? false;
-            action.Timeout = (seed as OtpSeedWithTimeout)?.Timeout ?? 0;
+            action.Timeout = enrolment?.Timeout ?? 0;
             action.RadiusState = (seed as RadiusChallenge)?.State;
             if (seed is RadiusChallenge challenge && !string.IsNullOrEmpty(challenge.Message))
             {
@@ -258,7 +260,7 @@ namespace Shared.Client.Logic.Components.UserAction
                 case RenewUserAction renewal:
                     if (renewal is RenewCredentialsAction credentials && _identityProvider is CredentialProvider provider)
                     {
-                        provider.Credentials.Password = credentials.Password;
+                        provider.Credentials = new Credentials(provider.Credentials?.Username, credentials.Password);
                     }
                     // The prompt stays (processing) until the controller logic reports the result.
                     _onRenewed?.Invoke();
@@ -290,7 +292,8 @@ namespace Shared.Client.Logic.Components.UserAction
             var info = new OtpRequestInformation
             {
                 RemedyProperties = action.RemedyProperties,
-                Otp = action.FIDO2 ? action.Fido2Pin : action.Otp,
+                Otp = action.Otp,
+                Fido2Pin = action.Fido2Pin,
                 State = action.RadiusState,
                 Push = action.Push,
                 FIDO2 = action.FIDO2,
