@@ -179,8 +179,7 @@ namespace Shared.Client.Logic.Components.UserAction
                     return new ReasonAction(reason.ActionIdentifier, reason.RemedyProperties.ClaimSuffix, reason.Message,
                         reason.RemedyProperties.DisplayName);
                 case RemedyEnterPassword enterPassword:
-                    return new EnterPasswordCredentialsAction(enterPassword.ActionIdentifier, enterPassword.Message,
-                        enterPassword.RemedyProperties);
+                    return CreateEnterPasswordAction(enterPassword);
                 case RemedyOtp otp:
                     return CreateOtpAction(otp);
             }
@@ -199,6 +198,23 @@ namespace Shared.Client.Logic.Components.UserAction
                     return new RenewSamlTokenAction(_identityProvider.Name);
                 default:
                     return new RenewCertificateAction(_identityProvider.Name);
+            }
+        }
+
+        /// <summary>
+        /// The password is asked again in the form of the provider the user signed in with.
+        /// </summary>
+        private IUserAction CreateEnterPasswordAction(RemedyEnterPassword remedy)
+        {
+            switch (_identityProvider)
+            {
+                case SamlProvider saml:
+                    return new EnterPasswordSamlAction(remedy.ActionIdentifier, saml.Name, remedy.Message, remedy.RemedyProperties);
+                case ClientCertificateProvider certificate:
+                    return new EnterPasswordCertificateAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties,
+                        () => certificate.SignedData);
+                default:
+                    return new EnterPasswordCredentialsAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties);
             }
         }
 
@@ -248,6 +264,20 @@ namespace Shared.Client.Logic.Components.UserAction
                     {
                         RemedyProperties = enterPassword.RemedyProperties,
                         Password = enterPassword.Password
+                    });
+                    break;
+                case EnterPasswordSamlAction saml:
+                    CheckPassword(saml, new EnterPasswordInfo
+                    {
+                        RemedyProperties = saml.RemedyProperties,
+                        SamlToken = (_identityProvider as SamlProvider)?.SamlToken
+                    });
+                    break;
+                case EnterPasswordCertificateAction certificate:
+                    CheckPassword(certificate, new EnterPasswordInfo
+                    {
+                        RemedyProperties = certificate.RemedyProperties,
+                        SignedData = certificate.CreateSignedDataFunction()
                     });
                     break;
                 case ReasonAction reason:
