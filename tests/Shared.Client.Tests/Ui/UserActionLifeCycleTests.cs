@@ -2,33 +2,59 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using Shared.Base.Types;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Login.Tasks;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;
-using Shared.Client.Logic.Components.UserAction.Types.Otp;
-using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Client.Types;
+using Stubs.Server;
 using Xunit;
 
 namespace Shared.Client.Tests.Ui
 {
-    public class UserActionLifeCycleTests
+    public class UserActionLifeCycleTests : IClassFixture<StandInController>
     {
+        private static readonly Guid LocalProvider = new Guid("7b0d6a4e-0c1f-4a56-9d0b-1e2f3a4b5c01");
+        private static readonly Guid TotpProvider = new Guid("7b0d6a4e-0c1f-4a56-9d0b-1e2f3a4b5c02");
+        private static readonly Guid PushProvider = new Guid("7b0d6a4e-0c1f-4a56-9d0b-1e2f3a4b5c05");
+
         private readonly ActionCenter _center = new ActionCenter(new DummyShortcutHandler(), ClientType.Desktop);
-        private readonly FakeController _controller = new FakeController();
-        private readonly RemedyProperties _properties = new RemedyProperties("otp", Guid.NewGuid(), "Second factor");
+        private readonly StandInController _controller;
+
+        public UserActionLifeCycleTests(StandInController controller)
+        {
+            _controller = controller;
+        }
 
         private UserActionLifeCycleLogic Create(IdentityProvider provider = null)
         {
-            return new UserActionLogicFactory(_center, _controller).Create(provider ?? new IdentityProvider { Name = "local" });
+            return new UserActionLogicFactory(_center, null).Create(provider ?? new IdentityProvider { Name = "Local" });
+        }
+
+        /// <summary>
+        /// The lifecycle of alice signed in at the stand-in, answering through the real ControllerApi.
+        /// </summary>
+        private UserActionLifeCycleLogic SignedIn(out ControllerClient client, out LoginData loginData)
+        {
+            client = new ControllerClient();
+            loginData = client.SignIn(_controller, "Local", "alice", "alice-pw");
+            return new UserActionLogicFactory(_center, client.Api).Create(loginData.IdentityProvider);
+        }
+
+        private static RemedyProperties Remedy(string claimSuffix, Guid providerId)
+        {
+            return new RemedyProperties(claimSuffix, providerId, "Stand-in");
         }
 
         private List<IAction> Pending => _center.GetPendingConsumerActions();
@@ -65,59 +91,50 @@ namespace Shared.Client.Tests.Ui
         [Fact]
         public void OtpCodeIsCheckedByTheControllerAndAWrongCodeIsShown()
         {
-            _controller.Seed = new OtpSeedWithTimeout();
-            var logic = Create();
-            logic.Consume(new RemedyOtp("Enter your code", _properties, "otp-1"));
-            logic.Consume(new RemedyOtp("Enter your code", _properties, "otp-1"));
+            var logic = SignedIn(out var client, out _);
+            logic.Consume(new RemedyOtp("Enter your code", Remedy("mfa", TotpProvider), "otp-1"));
+            logic.Consume(new RemedyOtp("Enter your code", Remedy("mfa", TotpProvider), "otp-1"));
             logic.Process();
             var otp = Assert.IsType<OtpAction>(Assert.Single(Pending));
-            Assert.Equal("mfaCode", otp.Type);
+            Assert.Equal(("mfaCode", "JBSWY3DPEHPK3PXP"), (otp.Type, otp.Secret));
 
             otp.Otp = "000000";
             otp.Submit();
             logic.Process();
             Assert.Equal(ActionState.WaitingForInput, otp.State);
-            Assert.Equal("Invalid code", otp.ErrorMessage.Message);
-            Assert.Equal("rejected", otp.ExtraErrorMessage.Message);
+            Assert.Equal(DisplayMessages.InvalidOtp, otp.ErrorMessage.Message);
 
-            otp.Otp = "123456";
+            otp.Otp = Totp.Code(otp.Secret, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             otp.Submit();
             logic.Process();
             Assert.Empty(Pending);
-            Assert.Equal("otp", _controller.Otps.Last().RemedyProperties.ClaimSuffix);
+            Assert.Contains("mfa", client.Tokens.ClaimsToken.Info.Claims);
         }
 
         [Fact]
         public void PushIsAwaitedInTheBackground()
         {
-            _controller.Seed = new PushOtp { SendPassword = true, Timeout = 60 };
-            _controller.Approval = new ManualResetEventSlim();
-            var logic = Create();
-            logic.Consume(new RemedyOtp("Approve on your phone", _properties, "push-1"));
+            var logic = SignedIn(out var client, out _);
+            logic.Consume(new RemedyOtp("Approve on your phone", Remedy("push", PushProvider), "push-1"));
             logic.Process();
             var otp = (OtpAction)Assert.Single(Pending);
             Assert.Equal(("mfaPush", 60), (otp.Type, otp.Timeout));
 
             otp.Submit();
             logic.Process();
-            Assert.NotNull(otp.PushTask);
-            var task = otp.PushTask;
-            logic.Process();
-            Assert.Single(Pending);
-
-            _controller.Approval.Set();
-            SpinWait.SpinUntil(() => task.Completed, 5000);
+            var task = Assert.IsType<PushOtpTask>(otp.PushTask);
+            Assert.True(SpinWait.SpinUntil(() => task.Completed, 10000));
             logic.Process();
             Assert.Empty(Pending);
-            Assert.True(_controller.Otps.Single().Push);
+            Assert.Contains("push", client.Tokens.ClaimsToken.Info.Claims);
         }
 
         [Fact]
         public void PasswordAndReasonAreSentToTheController()
         {
-            var logic = Create();
-            logic.Consume(new RemedyEnterPassword("Enter your password", _properties, "password-1"));
-            logic.Consume(new RemedyReason("Why do you connect?", new RemedyProperties("reason", Guid.Empty, "Reason"), "reason-1"));
+            var logic = SignedIn(out var client, out _);
+            logic.Consume(new RemedyEnterPassword("Enter your password", Remedy("pw", LocalProvider), "password-1"));
+            logic.Consume(new RemedyReason("Why do you connect?", Remedy("why", Guid.Empty), "reason-1"));
             logic.Process();
             var password = Pending.OfType<EnterPasswordCredentialsAction>().Single();
             var reason = Pending.OfType<ReasonAction>().Single();
@@ -127,85 +144,54 @@ namespace Shared.Client.Tests.Ui
             reason.Reason = "Maintenance";
             reason.Submit();
             logic.Process();
-
-            Assert.Equal("Invalid password", password.ErrorMessage.Message);
+            Assert.Equal(DisplayMessages.InvalidPassword, password.ErrorMessage.Message);
             Assert.Same(password, Assert.Single(Pending));
-            Assert.Equal(("reason", "Maintenance"), (_controller.Passwords.Last().RemedyProperties.ClaimSuffix, _controller.Passwords.Last().Reason));
+            Assert.Contains("why", client.Tokens.ClaimsToken.Info.Claims);
 
-            password.Password = "secret";
+            password.Password = "alice-pw";
             password.Submit();
             logic.Process();
             Assert.Empty(Pending);
+            Assert.Contains("pw", client.Tokens.ClaimsToken.Info.Claims);
         }
 
         [Fact]
-        public void RenewalCallsBackAndClosesOnTheControllerResult()
+        public void RenewalAsksThePasswordUntilTheControllerTakesIt()
         {
-            var provider = new CredentialProvider { Name = "local", Credentials = new Credentials("alice", "old") };
-            var logic = Create(provider);
-            var renewed = 0;
-            logic.Consume(new TokenRenewalConsumable(() => renewed++));
-            logic.Process();
+            var logic = SignedIn(out var client, out var loginData);
+            var provider = (CredentialProvider)loginData.IdentityProvider;
+            provider.Credentials = new Credentials("alice", null);
+            var controllerLogic = new ControllerLogicFactory(false, client.Api, client.Tokens, client.Certificates)
+                .Create(loginData, logic);
+            client.Tokens.ClaimsTokenValidity = TokenValidity.Expired;
+            void Tick()
+            {
+                logic.Process();
+                controllerLogic.Process(Time.GetTimeInSecondsSinceStart());
+                logic.Process();
+            }
+
+            Tick();
+            Tick();
             var renewal = Assert.IsType<RenewCredentialsAction>(Assert.Single(Pending));
-
-            renewal.Password = "new";
+            renewal.Password = "wrong";
             renewal.Submit();
-            logic.Process();
-            Assert.Equal((1, "new"), (renewed, provider.Credentials.Password));
-
-            logic.TokenRenewalResult(new ErrorMessage("Authentication failed"));
-            logic.Consume(new TokenRenewalConsumable(() => renewed++));
-            logic.Process();
+            Tick();
+            Tick();
             Assert.Same(renewal, Assert.Single(Pending));
-            Assert.Equal("Authentication failed", renewal.ErrorMessage.Message);
+            Assert.Equal(DisplayMessages.InvalidPassword, renewal.ErrorMessage.Message);
 
+            renewal.Password = "alice-pw";
             renewal.Submit();
-            logic.Process();
-            logic.TokenRenewalResult(null);
-            Assert.Equal(2, renewed);
+            Tick();
             Assert.Empty(Pending);
+            Assert.Equal("alice-pw", provider.Credentials.Password);
+            Assert.Equal(TokenValidity.Valid, client.Tokens.ClaimsTokenValidity);
 
             logic.Consume(new MotdConsumable("Bye"));
             logic.Process();
             logic.Dispose();
             Assert.Empty(Pending);
-        }
-
-        /// <summary>
-        /// Answers as the controller would: code 123456, password "secret", any reason; a push waits for Approval.
-        /// </summary>
-        private class FakeController : IRemedyActionHandler
-        {
-            public IOtpSeed Seed;
-            public ManualResetEventSlim Approval;
-            public readonly List<OtpRequestInformation> Otps = new List<OtpRequestInformation>();
-            public readonly List<EnterPasswordInfo> Passwords = new List<EnterPasswordInfo>();
-
-            public bool InitializeOtpSeed(IdentityProvider identityProvider, Guid providerId, out IOtpSeed otpSeed)
-            {
-                otpSeed = Seed;
-                return true;
-            }
-
-            public void ValidateOtp(IdentityProvider identityProvider, OtpRequestInformation info, ref bool canceled)
-            {
-                Otps.Add(info);
-                if (info.Push)
-                {
-                    Approval.Wait();
-                }
-                else if (info.Otp != "123456")
-                {
-                    throw new ErrorMessageException("Invalid code", "rejected");
-                }
-            }
-
-            public bool ValidateEnterPassword(EnterPasswordInfo info, out ErrorMessage errorMessage)
-            {
-                Passwords.Add(info);
-                errorMessage = info.Reason != null || info.Password == "secret" ? null : new ErrorMessage("Invalid password");
-                return errorMessage == null;
-            }
         }
     }
 }
