@@ -46,7 +46,7 @@ namespace Shared.Client.Logic.Components.UserAction
             _identityProvider = identityProvider;
         }
 
-        public void Consume(IConsumable consumable)
+        public virtual void Consume(IConsumable consumable)
         {
             _incoming.Enqueue(consumable);
         }
@@ -69,7 +69,7 @@ namespace Shared.Client.Logic.Components.UserAction
         /// The controller logic's answer to a renewal: null closes the renewal prompt, an error is
         /// shown on it (the controller logic then asks for the renewal again).
         /// </summary>
-        public void TokenRenewalResult(ErrorMessage errorMessage)
+        public virtual void TokenRenewalResult(ErrorMessage errorMessage)
         {
             if (_renewal == null)
             {
