@@ -69,7 +69,7 @@ namespace Shared.Client.Tests
             }
         }
 
-        private static string Deployment(ServerConfig config, List<string> dnsServers = null, List<string> searchDomains = null)
+        internal static string Deployment(ServerConfig config, List<string> dnsServers = null, List<string> searchDomains = null)
         {
             return Serializer.ToJson(new VpnDeployment
             {
@@ -106,7 +106,9 @@ namespace Shared.Client.Tests
             }
         }
 
-        private IntPtr Proxy => (IntPtr)typeof(ProxyVpnDevice).GetField("_proxyPtr", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_device);
+        internal static IntPtr ProxyOf(ProxyVpnDevice device) => (IntPtr)typeof(ProxyVpnDevice).GetField("_proxyPtr", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device);
+
+        private IntPtr Proxy => ProxyOf(_device);
 
         private static int Tunnels(GatewayServer server, string gateway) => server.Connections.TryGetValue(gateway, out var c) ? c.Count : 0;
 
