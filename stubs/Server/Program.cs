@@ -3,6 +3,7 @@
 // then takes typed commands on standard input (help lists them).
 using System;
 using System.IO;
+using Microsoft.Extensions.Hosting;
 
 namespace Stubs.Server
 {
@@ -19,11 +20,18 @@ namespace Stubs.Server
             ServerContext.Log($"CA fingerprint (SHA-256): {context.CaFingerprint}");
             ServerContext.Log($"Profile URL: {context.ProfileUrl}");
 
-            context.Commands["revoke"] = words => context.RevokedTokenIds[words[1]] = true;
             context.Commands["rotate-ca"] = words => context.RotateCa();
-            context.Commands["help"] = words => ServerContext.Log("Commands: " + string.Join(", ", context.Commands.Keys) + ", quit");
+            context.Commands["help"] = words => ServerContext.Log("Commands: " + string.Join(", ", context.Commands.Keys));
+            context.Commands["quit"] = words => controller.StopAsync().Wait();
+            new System.Threading.Thread(() => ReadCommands(context)) { IsBackground = true }.Start();
+            // Runs until quit, Ctrl+C or SIGTERM; without standard input (started in the background) until stopped.
+            controller.WaitForShutdown();
+        }
+
+        private static void ReadCommands(ServerContext context)
+        {
             string line;
-            while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+            while ((line = Console.ReadLine()) != null)
             {
                 var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 0) continue;
@@ -40,9 +48,6 @@ namespace Stubs.Server
                 }
                 else ServerContext.Log($"Unknown command '{words[0]}' (help lists them)");
             }
-            // Without standard input (started in the background) it runs until it is stopped.
-            if (line == null) System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
-            controller.StopAsync().Wait();
         }
     }
 }

@@ -22,6 +22,8 @@ namespace Stubs.Server
         public int TokenLifetimeSeconds { get; set; } = 3600;
         public int LicenseLimit { get; set; }
         public bool NextCa { get; set; }
+        /// <summary>PKCS#12 file (beside server.json) that keeps the CA across runs; made at the first start. Null: a new CA each run.</summary>
+        public string CaFile { get; set; }
         public string MessageOfTheDay { get; set; }
         public string ClientUpdateUrl { get; set; }
         public int InactivityTimeoutMinutes { get; set; }
@@ -37,7 +39,9 @@ namespace Stubs.Server
 
         public static ServerConfig Load(string path)
         {
-            return JsonSerializer.Deserialize<ServerConfig>(File.ReadAllText(path), Json);
+            var config = JsonSerializer.Deserialize<ServerConfig>(File.ReadAllText(path), Json);
+            if (config.CaFile != null) config.CaFile = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), config.CaFile);
+            return config;
         }
 
         public UserConfig FindUser(string name)

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -40,9 +41,28 @@ namespace Stubs.Server
         public ServerContext(ServerConfig config)
         {
             Config = config;
-            Ca = CreateCa("Stand-in Controller CA");
-            NextCa = config.NextCa ? CreateCa("Stand-in Controller Next CA") : null;
+            if (config.CaFile != null && File.Exists(config.CaFile))
+            {
+                var saved = X509CertificateLoader.LoadPkcs12CollectionFromFile(config.CaFile, null, X509KeyStorageFlags.Exportable);
+                Ca = saved[0];
+                NextCa = saved.Count > 1 ? saved[1] : null;
+            }
+            else
+            {
+                Ca = CreateCa("Stand-in Controller CA");
+                NextCa = config.NextCa ? CreateCa("Stand-in Controller Next CA") : null;
+                SaveCa();
+            }
             ServerCertificate = IssueServerCertificate(config.Host);
+        }
+
+        /// <summary>Keeps the CA (and next CA) in Config.CaFile, so clients that pinned it still trust a restarted stand-in.</summary>
+        private void SaveCa()
+        {
+            if (Config.CaFile == null) return;
+            var both = new X509Certificate2Collection(Ca);
+            if (NextCa != null) both.Add(NextCa);
+            File.WriteAllBytes(Config.CaFile, both.Export(X509ContentType.Pkcs12));
         }
 
         public static void Log(string message)
@@ -57,6 +77,7 @@ namespace Stubs.Server
             Ca = NextCa;
             NextCa = null;
             ServerCertificate = IssueServerCertificate(Config.Host);
+            SaveCa();
         }
 
         private static X509Certificate2 CreateCa(string name)

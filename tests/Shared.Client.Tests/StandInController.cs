@@ -29,6 +29,7 @@ namespace Shared.Client.Tests
         {
             var config = ServerConfig.Load(Path.Combine(AppContext.BaseDirectory, "server.json"));
             config.Port = 0;
+            config.CaFile = null;
             configure?.Invoke(config);
             Context = new ServerContext(config);
             _app = ControllerService.Start(Context);
