@@ -313,6 +313,7 @@ namespace Stubs.Server
                 var kind = body["state"] != null ? "Radius" : (bool?) body["push"] == true ? "Push" : (bool?) body["fido2"] == true ? "Fido2" : "Totp";
                 accepted = SecondFactor(kind, user, (string) body["otp"], (string) body["state"]);
             }
+            else if (!string.IsNullOrEmpty((string) body["reason"])) accepted = true;
             else if (!string.IsNullOrEmpty((string) body["samlToken"])) accepted = SamlUser((string) body["samlToken"]) == user;
             else if (body["signedData"] != null) accepted = CertificateUser(body["signedData"]) == user;
             else accepted = (string) body["password"] == user.Password;

@@ -11,6 +11,11 @@ namespace Shared.Client.Logic.Components.UserAction.Types
 
         public string Password { get; set; }
 
+        /// <summary>
+        /// The answer to a reason remedy, which earns the claim like a password.
+        /// </summary>
+        public string Reason { get; set; }
+
         public string SamlToken { get; set; }
 
         public SignedData SignedData { get; set; }
