@@ -3,12 +3,15 @@ using System.Linq;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
+using Shared.Client.Types;
 using Xunit;
 
 namespace Shared.Client.Tests
@@ -28,6 +31,10 @@ namespace Shared.Client.Tests
         {
             public readonly List<IConsumable> Consumed = new List<IConsumable>();
             public readonly List<ErrorMessage> RenewalResults = new List<ErrorMessage>();
+
+            public RecordingLifeCycle() : base(new ActionCenter(new DummyShortcutHandler(), ClientType.Desktop), null, null)
+            {
+            }
 
             public override void Consume(IConsumable consumable)
             {

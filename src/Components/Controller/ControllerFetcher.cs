@@ -125,6 +125,7 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 ["claimSuffix"] = info.RemedyProperties?.ClaimSuffix,
                 ["password"] = info.Password,
+                ["reason"] = info.Reason,
                 ["samlToken"] = info.SamlToken,
                 ["signedData"] = info.SignedData?.ToJson()
             };
