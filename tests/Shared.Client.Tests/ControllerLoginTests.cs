@@ -51,6 +51,19 @@ namespace Shared.Client.Tests
         }
 
         [Fact]
+        public void SameDnsSettingsAtTheNextSignInRaiseNoChange()
+        {
+            var client = new ControllerClient();
+            var changes = 0;
+            client.Api.OnDnsSettingsChanged += () => changes++;
+            var loginData = client.SignIn(_controller, "Local", "alice", "alice-pw");
+            client.Api.UpdateClaimsToken(loginData.IdentityProvider);
+
+            Assert.Equal(1, changes);
+            Assert.Equal(new[] { "10.10.0.53" }, client.Api.DnsSettings.DnsServers);
+        }
+
+        [Fact]
         public void WrongPasswordShowsTheProviderTextAndLeavesNoTokens()
         {
             var client = new ControllerClient();
