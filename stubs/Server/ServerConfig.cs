@@ -52,7 +52,7 @@ namespace Stubs.Server
         public string Name { get; set; }
         /// <summary>Credentials, Saml or Certificate.</summary>
         public string Type { get; set; }
-        /// <summary>Second factor asked of a new device: null (none), Totp, Push or Fido2.</summary>
+        /// <summary>Second factor asked of a new device: null (none), Totp, Push, Fido2 or Radius.</summary>
         public string OnBoarding { get; set; }
     }
 
@@ -83,6 +83,9 @@ namespace Stubs.Server
         public List<string> Routes { get; set; } = new List<string>();
         public List<string> ExcludedRoutes { get; set; } = new List<string>();
         public bool EntitlementBasedRouting { get; set; }
+        /// <summary>The client's addresses inside the site (entitlement token site "ip4", "ip6").</summary>
+        public string Ip4 { get; set; }
+        public string Ip6 { get; set; }
         public List<RemedyConfig> Remedies { get; set; } = new List<RemedyConfig>();
         public List<GatewayConfig> Gateways { get; set; } = new List<GatewayConfig>();
         /// <summary>Apps the site's gateways publish (app-update params: app id → { name, url }).</summary>
