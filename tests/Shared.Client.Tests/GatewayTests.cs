@@ -13,6 +13,7 @@ using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Tokens;
+using Shared.Client.Types;
 using Shared.Proxy;
 using Stubs.Server;
 using Xunit;
@@ -24,14 +25,38 @@ namespace Shared.Client.Tests
     /// ControlChannelClient → VPN device → stand-in gateway, with alice signed in at the stand-in
     /// controller and the gateways' prompts going to the user-action lifecycle and the ActionCenter.
     /// </summary>
-    public sealed class GatewayTests : IDisposable
+    public sealed class GatewayTests : IClassFixture<GatewayTests.StandIn>, IDisposable
     {
+        /// <summary>
+        /// One stand-in controller with its gateways (server.json on free ports) for the class; a
+        /// test that changes its configuration puts it back.
+        /// </summary>
+        public sealed class StandIn : IDisposable
+        {
+            public StandIn()
+            {
+                Controller = StandInController.With(config => config.Sites.ForEach(site => site.Gateways.ForEach(gateway => gateway.Port = 0)));
+                Gateways = GatewayServer.Start(Controller.Context);
+                GatewayRpc.RegisterCommands(Controller.Context);
+            }
+
+            public StandInController Controller { get; }
+
+            public GatewayServer Gateways { get; }
+
+            public void Dispose()
+            {
+                Gateways.Stop();
+                Controller.Dispose();
+            }
+        }
+
+        private readonly StandIn _standIn;
         private readonly ControllerClient _client = new ControllerClient();
         private readonly ProxyVpnDevice _device = new ProxyVpnDevice();
         private readonly ActionCenter _center = new ActionCenter(new DummyShortcutHandler(), ClientType.Desktop);
-        private StandInController _controller;
-        private GatewayServer _gateways;
         private SiteStatusProvider _status;
+        private VpnDriverLogic _driver;
         private UserActionLifeCycleLogic _lifecycle;
         private SitesLogic _sites;
         private ClientAppLogic _apps;
@@ -40,37 +65,34 @@ namespace Shared.Client.Tests
         {
             _apps?.Dispose();
             _sites?.Dispose();
-            _device.Logout();
-            _gateways?.Stop();
-            _controller?.Dispose();
+            _driver?.Dispose();
+            _status?.Dispose();
         }
 
-        private ServerContext Context => _controller.Context;
+        public GatewayTests(StandIn standIn)
+        {
+            _standIn = standIn;
+        }
+
+        private ServerContext Context => _standIn.Controller.Context;
 
         private List<IAction> Pending => _center.GetPendingConsumerActions();
 
         /// <summary>
-        /// Stand-in (server.json, changed by configure) on free ports, alice signed in, both her
-        /// sites deployed to the device, and the logics created as BusinessLogic creates them.
+        /// Alice signed in at the stand-in, and the logics created as BusinessLogic creates them, the
+        /// VPN driver deploying her sites to the device.
         /// </summary>
-        private void Start(Action<ServerConfig> configure = null)
+        private void Start()
         {
-            _controller = StandInController.With(config =>
-            {
-                config.Sites.ForEach(site => site.Gateways.ForEach(gateway => gateway.Port = 0));
-                configure?.Invoke(config);
-            });
-            _gateways = GatewayServer.Start(Context);
-            GatewayRpc.RegisterCommands(Context);
-            var loginData = _client.SignIn(_controller, "Local", "alice", "alice-pw");
-
-            _status = new SiteStatusProvider(_device);
-            _device.Deploy(ProxyVpnDeviceTests.Deployment(Context.Config), ProxyVpnDeviceTests.P12(Context), Context.CaPem);
+            var loginData = _client.SignIn(_standIn.Controller, "Local", "alice", "alice-pw");
+            _status = new SiteStatusProvider(_client.Tokens, _client.Api);
+            _driver = new VpnDriverLogicFactory(_device, _client.Certificates).Create(_status);
             _lifecycle = new UserActionLogicFactory(_center, _client.Api).Create(loginData.IdentityProvider);
             _sites = new SitesLogicFactory(new VpnTextMessageCommunicationFactory(_device), new TimeoutSettings(), _client.Tokens,
                 _client.DeviceClaims, _client.Certificates).Create(_status, _lifecycle);
             _apps = new ClientAppsFactory(_center).Create(_sites, _lifecycle);
             _apps.ParseEntitlementToken(_client.Tokens.AuthorizationData.SiteEntitlements);
+            _status.UpdateSiteConfig();
         }
 
         /// <summary>
@@ -83,6 +105,7 @@ namespace Shared.Client.Tests
             {
                 Assert.True(DateTime.UtcNow < end, "timed out");
                 _lifecycle.Process();
+                _driver.Process(Time.GetTimeInSecondsSinceStart());
                 _sites.SynchronizeSites(_status.Sites, Time.GetTimeInSecondsSinceStart());
                 _apps.Process();
                 Thread.Sleep(50);
@@ -101,12 +124,17 @@ namespace Shared.Client.Tests
         }
 
         /// <summary>
-        /// The stand-in's control channel of the site's tunnel.
+        /// The stand-in's control channels of the site's tunnels.
         /// </summary>
-        private GatewayRpc Session(string site)
+        private IEnumerable<GatewayRpc> Sessions(string site)
         {
             var gateways = Context.Config.Sites.Single(s => s.Name == site).Gateways.Select(gateway => gateway.Name);
-            return _gateways.Connections.Where(c => gateways.Contains(c.Key)).SelectMany(c => c.Value.Keys).Single().Rpc;
+            return _standIn.Gateways.Connections.Where(c => gateways.Contains(c.Key)).SelectMany(c => c.Value.Keys).Select(c => c.Rpc).ToList();
+        }
+
+        private bool GatewayHolds(string site, ClaimsToken token)
+        {
+            return Sessions(site).Any(session => session.ClaimsTokenId == token.Info.TokenId);
         }
 
         [Fact]
@@ -114,7 +142,7 @@ namespace Shared.Client.Tests
         {
             Start();
             TickUntil(() => AllSitesConnected() && Pending.OfType<OtpAction>().Any());
-            Assert.Equal(_client.Tokens.ClaimsToken.Info.TokenId, Session("Site A").ClaimsTokenId);
+            Assert.True(GatewayHolds("Site A", _client.Tokens.ClaimsToken));
 
             var otp = Pending.OfType<OtpAction>().Single();
             otp.Otp = Totp.Code(otp.Secret, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
@@ -122,7 +150,7 @@ namespace Shared.Client.Tests
             TickUntil(() => Pending.Count == 0 && _client.Tokens.ClaimsToken.Info.Claims.Contains("mfa"));
 
             // update-tokens hands the gateway the claims token the answer earned.
-            TickUntil(() => Session("Site A").ClaimsTokenId == _client.Tokens.ClaimsToken.Info.TokenId);
+            TickUntil(() => GatewayHolds("Site A", _client.Tokens.ClaimsToken));
             Assert.True(AllSitesConnected());
             Assert.Empty(Pending);
         }
@@ -130,12 +158,19 @@ namespace Shared.Client.Tests
         [Fact]
         public void GatewayPromptsBecomeUserActions()
         {
-            Start(config => config.Sites[1].Remedies.AddRange(new[]
+            var remedies = Context.Config.Sites.Single(site => site.Name == "Site B").Remedies;
+            remedies.Add(new RemedyConfig { Type = "password", ClaimSuffix = "pw", Message = "Password again", ProviderId = Context.Config.IdentityProviders[0].Id });
+            remedies.Add(new RemedyConfig { Type = "reason", ClaimSuffix = "why", Message = "Why?" });
+            try
             {
-                new RemedyConfig { Type = "password", ClaimSuffix = "pw", Message = "Password again", ProviderId = config.IdentityProviders[0].Id },
-                new RemedyConfig { Type = "reason", ClaimSuffix = "why", Message = "Why?" }
-            }));
-            TickUntil(() => Pending.Count == 3);
+                Start();
+                TickUntil(() => Pending.Count == 3);
+            }
+            finally
+            {
+                remedies.Clear();
+            }
+
             Command("message Maintenance tonight");
 
             TickUntil(() => Pending.OfType<DisplayMessageAction>().Any());
@@ -156,7 +191,9 @@ namespace Shared.Client.Tests
         public void TokenNoticesReachTheTokenProvider(string notice, Func<TokenProvider, bool> marked)
         {
             // A claims token this short-lived is due for its renewal notice at once.
-            Start(config => config.TokenLifetimeSeconds = notice == "renewal" ? 30 : 3600);
+            Context.Config.TokenLifetimeSeconds = notice == "renewal" ? 30 : 3600;
+            Start();
+            Context.Config.TokenLifetimeSeconds = 3600;
             TickUntil(AllSitesConnected);
             if (notice != "renewal")
             {
@@ -198,7 +235,7 @@ namespace Shared.Client.Tests
         {
             Start();
             TickUntil(AllSitesConnected);
-            var session = Session("Site B");
+            var session = Sessions("Site B").Single(rpc => rpc.ClaimsTokenId == _client.Tokens.ClaimsToken.Info.TokenId);
             session.Dispose();
 
             // The next token goes out with update-tokens; the gateway's NoSession makes the client log in again.

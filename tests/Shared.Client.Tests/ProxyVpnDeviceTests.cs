@@ -69,7 +69,7 @@ namespace Shared.Client.Tests
             }
         }
 
-        internal static string Deployment(ServerConfig config, List<string> dnsServers = null, List<string> searchDomains = null)
+        private static string Deployment(ServerConfig config, List<string> dnsServers = null, List<string> searchDomains = null)
         {
             return Serializer.ToJson(new VpnDeployment
             {
