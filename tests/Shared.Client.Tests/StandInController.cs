@@ -60,7 +60,7 @@ namespace Shared.Client.Tests
             var folder = Directory.CreateTempSubdirectory("controller-tests").FullName;
             Storage = new FileSecureStorage(folder);
             Certificates = new CertificateProvider(Storage);
-            Api = new ControllerApi(Storage, Certificates, Tokens, DeviceClaims, new DeviceInfo(deviceId), 10);
+            Api = new ControllerApi(Storage, Certificates, Tokens, DeviceClaims, new DeviceInfo(deviceId), 0);
             LoginApi = new ControllerLoginApi(Api, Certificates, Storage, Tokens, new DeviceInfo(deviceId));
         }
 
