@@ -1,0 +1,11 @@
+using Shared.Client.App.Interfaces;
+
+namespace Shared.Client.App.Configuration
+{
+    public class PlatformTools : IPlatformTools
+    {
+        public bool Pause { get; set; }
+
+        public bool ShouldIBeRunning => !Pause;
+    }
+}

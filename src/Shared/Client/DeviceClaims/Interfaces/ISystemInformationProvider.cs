@@ -1,0 +1,7 @@
+namespace Shared.Client.DeviceClaims.Interfaces
+{
+    public interface ISystemInformationProvider
+    {
+        Os OsInformation { get; }
+    }
+}
