@@ -13,6 +13,8 @@ namespace Shared.Client.Logic.Profile
 
     public delegate void SetupWillBeUpdatedDelegate();
 
+    public delegate void SamlTokenReceivedDelegate(string samlToken);
+
     /// <summary>
     /// Owns the setup: the profiles, kept under the "Setup" key of settings.json in the data folder
     /// (the other keys of that file are left as they are). Each change raises OnSetupWillBeUpdated,
@@ -24,6 +26,11 @@ namespace Shared.Client.Logic.Profile
 
         public event SetupUpdatedDelegate OnSetupUpdated;
         public event SetupWillBeUpdatedDelegate OnSetupWillBeUpdated;
+
+        /// <summary>
+        /// The identity provider's page handed back a SAML token (sdp://saml?token=TOKEN).
+        /// </summary>
+        public event SamlTokenReceivedDelegate OnSamlTokenReceived;
 
         private readonly string _settingsPath;
         private readonly Setup _setup;
@@ -88,10 +95,17 @@ namespace Shared.Client.Logic.Profile
         }
 
         /// <summary>
-        /// Adds (or replaces, by name) the profile of the URL and selects it.
+        /// Adds (or replaces, by name) the profile of the URL and selects it. A SAML token URL is handed
+        /// to the sign-in instead.
         /// </summary>
         public SetupProfile AddProfile(string profileUrl)
         {
+            if (Uri.TryCreate(profileUrl, UriKind.Absolute, out var uri) && uri.Scheme == "sdp" && uri.Host == "saml")
+            {
+                OnSamlTokenReceived?.Invoke(HttpUtility.ParseQueryString(uri.Query)["token"]);
+                return null;
+            }
+
             var profile = ParseProfileUrl(profileUrl);
             Log.Info($"Adding profile '{profile.Name}' for '{profile.Url}'");
             Update(() =>

@@ -175,7 +175,8 @@ namespace Shared.Client.Logic.Components.Controller
                 Tokens = tokens,
                 SiteEntitlements = tokens.Select(t => t.SiteEntitlements).ToList(),
                 MessageOfTheDay = (string) result["messageOfTheDay"],
-                ClientUpdateUrl = (string) result["clientUpdateUrl"]
+                ClientUpdateUrl = (string) result["clientUpdateUrl"],
+                RingfenceRules = result["ringfenceRules"]?.ToObject<List<RingfenceRuleContract>>() ?? new List<RingfenceRuleContract>()
             };
         }
 

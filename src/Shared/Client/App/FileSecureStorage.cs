@@ -2,21 +2,24 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using Shared.Client.App.Interfaces;
+using Shared.Client.Tokens;
 using Shared.Utility.Json;
 
 namespace Shared.Client.App
 {
     /// <summary>
-    /// ISecureStorage kept in secure-storage.json in the data folder, readable by its owner only.
+    /// ISecureStorage kept in secure-storage.json in the data folder, readable by its owner only. It is
+    /// also the stored configuration that logins without the user answer from.
     /// </summary>
-    public class FileSecureStorage : ISecureStorage
+    public class FileSecureStorage : ISecureStorage, IConfiguratorManager
     {
         private const string Cookie = "cookie:";
         private const string Ca = "ca:";
         private const string NextCa = "next-ca:";
         private const string Certificate = "certificate:";
-        private const string Credentials = "credentials:";
+        private const string CredentialsPrefix = "credentials:";
 
         private readonly string _path;
         private readonly object _lock = new object();
@@ -59,11 +62,42 @@ namespace Shared.Client.App
             }
         }
 
+        public List<X509Certificate2> FetchCertificates()
+        {
+            lock (_lock)
+            {
+                return _entries.Where(entry => entry.Key.StartsWith(Certificate))
+                    .Select(entry => X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(entry.Value), null))
+                    .ToList();
+            }
+        }
+
+        public void StoreCredentials(Credentials credentials)
+        {
+            lock (_lock)
+            {
+                _entries[CredentialsPrefix + "username"] = credentials.Username;
+                _entries[CredentialsPrefix + "password"] = credentials.Password;
+                Save();
+            }
+        }
+
+        public Credentials GetCredentials()
+        {
+            var username = Fetch(CredentialsPrefix + "username");
+            return username == null ? null : new Credentials(username, Fetch(CredentialsPrefix + "password"));
+        }
+
+        /// <summary>
+        /// No certificate is preferred: a certificate sign-in waits for the user's choice.
+        /// </summary>
+        public string PreferredAuthenticationCertificateName => null;
+
         public void RemoveCredentials()
         {
             lock (_lock)
             {
-                foreach (var key in _entries.Keys.Where(k => k.StartsWith(Credentials)).ToList())
+                foreach (var key in _entries.Keys.Where(k => k.StartsWith(CredentialsPrefix)).ToList())
                 {
                     _entries.Remove(key);
                 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Shared.Client.Logic.Components.Controller.Contracts;
 
 namespace Shared.Client.Tokens
 {
@@ -14,5 +15,7 @@ namespace Shared.Client.Tokens
         public string MessageOfTheDay { get; set; }
 
         public string ClientUpdateUrl { get; set; }
+
+        public List<RingfenceRuleContract> RingfenceRules { get; set; } = new List<RingfenceRuleContract>();
     }
 }

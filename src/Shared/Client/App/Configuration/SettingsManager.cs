@@ -1,6 +1,8 @@
+using System;
 using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Linq;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic;
 using Shared.Debug;
@@ -9,7 +11,7 @@ namespace Shared.Client.App.Configuration
 {
     /// <summary>
     /// The settings kept in settings.json in the data folder; a missing file gives the defaults.
-    /// Every change is written back at once.
+    /// Every change is written back at once, keeping the file's other keys (the profiles).
     /// </summary>
     public class SettingsManager : ISettingsManager
     {
@@ -25,7 +27,18 @@ namespace Shared.Client.App.Configuration
                 JsonConvert.PopulateObject(File.ReadAllText(_path), this);
             }
             Log.Level = LogLevel;
+            if (DeviceId == null)
+            {
+                DeviceId = Guid.NewGuid().ToString();
+                Save();
+            }
         }
+
+        /// <summary>
+        /// This device's identity towards the controller, made at the first start.
+        /// </summary>
+        [JsonProperty]
+        public string DeviceId { get; private set; }
 
         [JsonProperty]
         public TimeoutSettings TimeoutSettings { get; private set; } = new TimeoutSettings();
@@ -71,7 +84,9 @@ namespace Shared.Client.App.Configuration
 
         private void Save()
         {
-            File.WriteAllText(_path, JsonConvert.SerializeObject(this, Formatting.Indented));
+            var settings = File.Exists(_path) ? JObject.Parse(File.ReadAllText(_path)) : new JObject();
+            settings.Merge(JObject.FromObject(this));
+            File.WriteAllText(_path, settings.ToString());
         }
     }
 }

@@ -1,3 +1,7 @@
+using System.Collections.Generic;
+using System.Security.Cryptography.X509Certificates;
+using Shared.Client.Tokens;
+
 namespace Shared.Client.App.Interfaces
 {
     /// <summary>
@@ -28,6 +32,16 @@ namespace Shared.Client.App.Interfaces
         /// A certificate with its private key (base64 PKCS#12).
         /// </summary>
         void StoreCertificate(string name, string pkcs12);
+
+        /// <summary>
+        /// The stored certificates, with their private keys.
+        /// </summary>
+        List<X509Certificate2> FetchCertificates();
+
+        /// <summary>
+        /// Keeps the credentials the user asked to be remembered.
+        /// </summary>
+        void StoreCredentials(Credentials credentials);
 
         void RemoveCredentials();
 

@@ -1,3 +1,4 @@
+using Shared.Base.Types;
 using System;
 using System.Linq;
 using Shared.Client.App.Connection.LiveApps.Empower.View;
@@ -22,6 +23,11 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
         public event SendCurrentStateDelegate OnUiStateChanged;
 
         public ActionCenter ActionCenter { get; }
+
+        /// <summary>
+        /// When the user last asked something of the client through a UI; the start counts as the first time.
+        /// </summary>
+        public Time LastUserActivity { get; set; } = Time.GetTimeInSecondsSinceStart();
 
         public EmpowerActionCenter(ActionCenter actionCenter)
         {

@@ -1,4 +1,5 @@
 using System;
+using Shared.Base.Types;
 using Shared.Client.Logic.Components.Ui.ProviderActions.Types;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Debug;
@@ -28,6 +29,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming
         /// </summary>
         public object ContractResponse<TContract>(EmpowerContractLogic<TContract> contractLogic)
         {
+            ActionCenter.LastUserActivity = Time.GetTimeInSecondsSinceStart();
             try
             {
                 return contractLogic.Process(this);
