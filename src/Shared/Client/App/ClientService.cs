@@ -36,8 +36,8 @@ namespace Shared.Client.App
             var settingsManager = new SettingsManager(dataFolder);
             var secureStorage = new FileSecureStorage(dataFolder);
             ActionCenter = new ActionCenter(new DummyShortcutHandler(), ClientType.Desktop);
-            var empowerActionCenter = new EmpowerActionCenter(ActionCenter);
-            var tokenProvider = new TokenProvider();
+            var empowerActionCenter = EmpowerActionCenter = new EmpowerActionCenter(ActionCenter);
+            var tokenProvider = TokenProvider = new TokenProvider();
             var certificateProvider = new CertificateProvider(secureStorage);
             var untrustedClaimsHandler = new UntrustedClaimsHandler();
             var deviceInfo = new DeviceInfo(settingsManager.DeviceId);
@@ -66,6 +66,10 @@ namespace Shared.Client.App
         }
 
         public ActionCenter ActionCenter { get; }
+
+        public EmpowerActionCenter EmpowerActionCenter { get; }
+
+        public TokenProvider TokenProvider { get; }
 
         public BusinessLogic BusinessLogic { get; }
 
