@@ -210,7 +210,8 @@ namespace Shared.Client.Tests
         {
             using var main = Connect();
             using var other = Connect();
-            await Assert.ThrowsAsync<RemoteInvocationException>(() => other.Rpc.InvokeAsync<JToken>("setAutoStart", true));
+            var refused = await Assert.ThrowsAsync<RemoteInvocationException>(() => other.Rpc.InvokeAsync<JToken>("setAutoStart", true));
+            Assert.Equal(-10, refused.ErrorCode);
             await Assert.ThrowsAsync<RemoteInvocationException>(() => other.Rpc.InvokeAsync("quit"));
             Assert.False(_actionCenter.AppSettings.AutoStart);
             Assert.Empty(_events);

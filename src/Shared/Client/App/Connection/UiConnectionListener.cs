@@ -58,7 +58,7 @@ namespace Shared.Client.App.Connection
         private void Attach(TcpClient client)
         {
             var stream = client.GetStream();
-            var rpc = new JsonRpc(new NewLineDelimitedMessageHandler(stream, stream, new JsonMessageFormatter()));
+            var rpc = new UiJsonRpc(new NewLineDelimitedMessageHandler(stream, stream, new JsonMessageFormatter()));
             bool isMain;
             lock (_lock)
             {

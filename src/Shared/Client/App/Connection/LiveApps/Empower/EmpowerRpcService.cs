@@ -504,7 +504,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             if (!_isMainConnection)
             {
                 Log.Warn("API requires main connection");
-                throw new RemoteInvocationException("API can only be called from main connection", -10, null);
+                throw new RemoteInvocationException("API can only be called from main connection", -10, (object)null);
             }
         }
     }
