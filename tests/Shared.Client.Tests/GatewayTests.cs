@@ -231,6 +231,22 @@ namespace Shared.Client.Tests
         }
 
         [Fact]
+        public void GatewayOfAnUnsupportedApiVersion_IsNotSignedIn()
+        {
+            var site = Context.Config.Sites.Single(s => s.Name == "Site B");
+            site.ApiVersion = 99;
+            Start();
+            site.ApiVersion = 4;
+
+            TickUntil(() => _sites.GetSites().Any(s => s.Name == "Site A" && s.Connected) && Sessions("Site B").Any());
+            // Past the first back-off, so the gateway logic has tried Site B with its tunnel up.
+            var later = DateTime.UtcNow.AddSeconds(3);
+            TickUntil(() => DateTime.UtcNow > later);
+            Assert.False(_sites.GetSites().Single(s => s.Name == "Site B").Connected);
+            Assert.False(GatewayHolds("Site B", _client.Tokens.ClaimsToken));
+        }
+
+        [Fact]
         public void TokenUpdateWithoutSession_LogsInAgain()
         {
             Start();
@@ -254,8 +270,8 @@ namespace Shared.Client.Tests
 
             _center.AppTriggered("wiki-a");
             _center.AppCanceled();
-            var second = DateTime.UtcNow.AddSeconds(1);
-            TickUntil(() => AllSitesConnected() && DateTime.UtcNow > second);
+            var later = DateTime.UtcNow.AddSeconds(1);
+            TickUntil(() => AllSitesConnected() && DateTime.UtcNow > later);
             Assert.Empty(launched);
 
             _center.AppTriggered("wiki-a");
