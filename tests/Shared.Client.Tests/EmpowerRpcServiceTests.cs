@@ -8,21 +8,19 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Shared.Client.App;
+using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection;
-using Shared.Client.App.Connection.LiveApps.Empower;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction.Types;
-using Shared.Client.Logic.Profile;
-using Shared.Client.Types;
 using StreamJsonRpc;
 using Xunit;
 
 namespace Shared.Client.Tests
 {
     /// <summary>
-    /// Drives the UI API as a UI does: JSON-RPC over the loopback UI connection to the ActionCenter.
+    /// Drives the UI API as a UI does: JSON-RPC over the loopback UI connection of the program's composition (its
+    /// business logic is built but not run, so each call's effect is seen on the ActionCenter and the settings).
     /// </summary>
     public class EmpowerRpcServiceTests : IDisposable
     {
@@ -35,19 +33,15 @@ namespace Shared.Client.Tests
 
         public EmpowerRpcServiceTests()
         {
-            var setupLogic = new SetupLogic(_folder);
-            _actionCenter = new ActionCenter(new DummyShortcutHandler(), ClientType.Desktop)
-            {
-                AppSettings = new AppSettings(setupLogic.RetrieveSetup(null)),
-                SetupLogic = setupLogic
-            };
+            var service = new ClientService(_folder, 0);
+            _actionCenter = service.ActionCenter;
+            _listener = service.UiConnection;
             _actionCenter.OnReady += p => _events.Add($"ready {p.AutoLogin}");
             _actionCenter.OnLogout += (remove, _) => _events.Add($"logout {remove}");
             _actionCenter.OnShutdown += () => _events.Add("shutdown");
             _actionCenter.OnLocaleInvoked += l => _events.Add($"locale {l}");
             _actionCenter.OnAppTriggered += id => _events.Add($"app {id}");
             _actionCenter.OnAppCanceled += () => _events.Add("app canceled");
-            _listener = new UiConnectionListener(new EmpowerActionCenter(_actionCenter), 0);
             _listener.Start();
         }
 
@@ -78,12 +72,13 @@ namespace Shared.Client.Tests
             await ui.Rpc.InvokeAsync<JToken>("setAutoStart", true);
             await ui.Rpc.InvokeAsync<JToken>("setAutoSaml", true);
             await ui.Rpc.InvokeAsync<JToken>("setDisplayName", "Laptop");
-            await ui.Rpc.InvokeAsync<JToken>("setLocale", "de-DE");
+            await ui.Rpc.InvokeAsync<JToken>("setLocale", "en-GB");
             await ui.Rpc.InvokeAsync<JToken>("appTriggered", "app-1");
             await ui.Rpc.InvokeAsync<JToken>("appCanceled", "app-1");
-            Assert.True(_actionCenter.AppSettings.AutoStart && _actionCenter.AppSettings.AutoSaml);
+            var stored = new SettingsManager(_folder);
+            Assert.True(stored.AutoStart && stored.AutoSaml);
             Assert.Equal("Laptop", _actionCenter.AppSettings.Setup.DisplayName);
-            Assert.Equal(new[] { "locale de-DE", "app app-1", "app canceled" }, _events);
+            Assert.Equal(new[] { "locale en-GB", "app app-1", "app canceled" }, _events);
         }
 
         [Fact]
