@@ -30,11 +30,10 @@ namespace Shared.Client.Tests
         private readonly ProxyVpnDevice _device = new ProxyVpnDevice();
         private readonly List<GatewayServer> _servers = new List<GatewayServer>();
         private Sites _sites = new Sites();
-        private int _statusEvents;
 
         public ProxyVpnDeviceTests()
         {
-            _device.OnSiteStatusChanged += (sites, ip4, ip6) => { _sites = sites; _statusEvents++; };
+            _device.OnSiteStatusChanged += (sites, ip4, ip6) => _sites = sites;
         }
 
         public void Dispose()
