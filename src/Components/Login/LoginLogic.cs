@@ -5,6 +5,7 @@ using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.ClientApps.Interfaces;
+using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -22,7 +23,8 @@ namespace Shared.Client.Logic.Components.Login
     /// One sign-in with the selected profile. It puts the login action of the profile's identity
     /// provider into the ActionCenter, answers it from the stored configuration where it may
     /// (auto-login, PLAP), and on each submission runs the controller sign-in; on-boarding with a
-    /// one-time password and the SAML redirect continue it with their own steps.
+    /// one-time password and the SAML redirect continue it with their own steps. A cancelled step
+    /// goes back to the sign-in form.
     /// </summary>
     public class LoginLogic
     {
@@ -71,6 +73,11 @@ namespace Shared.Client.Logic.Components.Login
                 samlProvider.SamlToken = _samlToken;
                 _samlToken = null;
                 return SignIn();
+            }
+
+            if (_action.State == ActionState.Cancelled)
+            {
+                RequestInput(CreateLoginAction(_loginData.IdentityProvider), null);
             }
 
             if (_shouldAutoLogin)
