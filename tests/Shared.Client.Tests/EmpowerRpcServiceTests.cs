@@ -195,7 +195,7 @@ namespace Shared.Client.Tests
             using var ui = Connect();
             _actionCenter.RequestNewInput(new ReasonAction("r1", "reason", "why?", "gw"));
             await ui.Rpc.InvokeAsync<JToken>("activateUserAction", "r1");
-            await ui.WaitForState(s => s["data"]["activeAction"]?["Id"]?.ToString() == "r1");
+            await ui.WaitForState(s => s["data"]["activeAction"]?["id"]?.ToString() == "r1" && s["data"]["actions"][0]["type"].ToString() == "reason");
             await ui.Rpc.InvokeAsync<JToken>("deactivateUserAction", "r1");
             await ui.WaitForState(s => s["data"]["activeAction"] == null || s["data"]["activeAction"].Type == JTokenType.Null);
         }

@@ -1,5 +1,6 @@
 using Shared.Base.Types;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Shared.Client.App.Connection.LiveApps.Empower.View;
 using Shared.Client.App.Connection.LiveApps.Empower.View.Data;
@@ -66,9 +67,36 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
                 .FirstOrDefault(a => id == null || (a as IUserAction)?.Id == id);
             if (action == null)
             {
-                throw new InvalidOperationException($"No pending {typeof(T).Name} '{id}'");
+                throw new InvalidOperationException($"No pending {typeof(T).Name} {id}".TrimEnd());
             }
             return action;
+        }
+
+        /// <summary>
+        /// The pending prompts in the form the UI reads.
+        /// </summary>
+        public List<object> GetPendingPrompts()
+        {
+            return ActionCenter.GetPendingConsumerActions().OfType<UserAction>().Select(ToContract).ToList();
+        }
+
+        /// <summary>
+        /// The form the UI reads of an action: its kind, the id a reply names and its message, with the action's
+        /// own fields under "details" (the base classes' fields are not serialized with a data-contract action).
+        /// </summary>
+        public static object ToContract(IAction action)
+        {
+            var userAction = action as UserAction;
+            return action == null ? null : new
+            {
+                type = userAction?.Type ?? action.GetType().Name,
+                id = userAction?.Id,
+                message = userAction?.Message,
+                source = userAction?.Source,
+                showFullscreen = userAction?.ShowFullscreen,
+                prioritized = userAction?.Prioritized,
+                details = action
+            };
         }
 
         /// <summary>

@@ -1,6 +1,4 @@
-using System.Linq;
 using Shared.Client.App.Connection.LiveApps.Empower.View.Data;
-using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.View
 {
@@ -25,7 +23,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View
                 siteEntitlements = model.SiteEntitlements,
                 ringfenceRules = model.RingfenceRules,
                 apps = model.AppShortcutStore,
-                actions = _empowerActionCenter.ActionCenter.GetPendingConsumerActions().OfType<UserAction>().ToList()
+                actions = _empowerActionCenter.GetPendingPrompts()
             };
         }
     }

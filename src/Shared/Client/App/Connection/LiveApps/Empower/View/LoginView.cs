@@ -24,9 +24,9 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View
             return new
             {
                 settings = actionCenter.AppSettings,
-                login = actions.OfType<LoginAction>().FirstOrDefault(),
-                actions = actions.OfType<UserAction>().ToList(),
-                activeAction = actions.FirstOrDefault(a => ReferenceEquals(a, viewAction?.UserAction))
+                login = EmpowerActionCenter.ToContract(actions.OfType<LoginAction>().FirstOrDefault()),
+                actions = _empowerActionCenter.GetPendingPrompts(),
+                activeAction = EmpowerActionCenter.ToContract(actions.FirstOrDefault(a => ReferenceEquals(a, viewAction?.UserAction)))
             };
         }
     }
