@@ -55,6 +55,8 @@ namespace Shared.Client.Logic.Components.Login
             _secureStorage = secureStorage;
             _configuratorManager = configuratorManager;
             _actionCenter.SetupLogic.OnSamlTokenReceived += HandleSamlToken;
+            // A changed setup sends the business logic back to setup, which drops this login.
+            _actionCenter.SetupLogic.OnSetupWillBeUpdated += Dispose;
         }
 
         /// <summary>
@@ -93,6 +95,7 @@ namespace Shared.Client.Logic.Components.Login
         {
             _disposed = true;
             _actionCenter.SetupLogic.OnSamlTokenReceived -= HandleSamlToken;
+            _actionCenter.SetupLogic.OnSetupWillBeUpdated -= Dispose;
             if (_action != null)
             {
                 _actionCenter.RemoveRequest(_action);
@@ -219,10 +222,7 @@ namespace Shared.Client.Logic.Components.Login
             }
 
             RememberCredentials();
-            _actionCenter.RemoveRequest(_action);
-            _action = null;
-            _disposed = true;
-            _actionCenter.SetupLogic.OnSamlTokenReceived -= HandleSamlToken;
+            Dispose();
             return true;
         }
 
