@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading;
 using Shared.Base.Types;
 using Shared.Client.App;
@@ -8,6 +9,7 @@ using Shared.Client.App.Connection;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Resources;
+using Stubs.Server;
 using Xunit;
 
 namespace Shared.Client.Tests
@@ -19,28 +21,42 @@ namespace Shared.Client.Tests
     public sealed class BusinessLogicTests : IClassFixture<GatewayTests.StandIn>, IDisposable
     {
         private readonly GatewayTests.StandIn _standIn;
-        private readonly ClientService _service;
-        private readonly Thread _loop;
+        private readonly string _folder = Directory.CreateTempSubdirectory("business-tests").FullName;
+        private ClientService _service;
+        private Thread _loop;
 
         public BusinessLogicTests(GatewayTests.StandIn standIn)
         {
             _standIn = standIn;
-            var folder = Directory.CreateTempSubdirectory("business-tests").FullName;
-            File.WriteAllText(Path.Combine(folder, "settings.json"),
+            File.WriteAllText(Path.Combine(_folder, "settings.json"),
                 "{\"TimeoutSettings\": {\"LogicTimeout\": 50, \"ConnectingStatusTimeout\": {\"Seconds\": 0}}}");
-            _service = new ClientService(folder, 0);
+            Start(false);
+            Center.SetupLogic.AddProfile(Context.ProfileUrl);
+        }
+
+        private void Start(bool autoLogin)
+        {
+            _service = new ClientService(_folder, 0);
             _loop = new Thread(_service.BusinessLogic.Start);
             _loop.Start();
-            _service.ActionCenter.Ready(new ReadyParams { AutoLogin = false });
-            _service.ActionCenter.SetupLogic.AddProfile(standIn.Controller.Context.ProfileUrl);
+            Center.Ready(new ReadyParams { AutoLogin = autoLogin });
         }
 
         public void Dispose()
         {
-            _service.ActionCenter.Shutdown();
+            Center.Shutdown();
             _loop.Join();
             _service.BusinessLogic.Dispose();
         }
+
+        private ServerContext Context => _standIn.Controller.Context;
+
+        private void UseProvider(string provider) =>
+            Center.SetupLogic.AddProfile(Context.ProfileUrl.Replace("provider=Local", "provider=" + provider));
+
+        private T Pending<T>() => WaitFor(() => Center.GetPendingConsumerActions().OfType<T>().FirstOrDefault());
+
+        private void WaitConnected() => WaitFor(() => Center.ConnectionStatus == ConnectionStatus.Connected);
 
         private ActionCenter Center => _service.ActionCenter;
 
@@ -66,7 +82,7 @@ namespace Shared.Client.Tests
             Assert.Same(login, LoginAction(DisplayMessages.InvalidPassword));
 
             login.Submit("alice", "alice-pw", true);
-            WaitFor(() => Center.ConnectionStatus == ConnectionStatus.Connected);
+            WaitConnected();
         }
 
         [Fact]
@@ -98,6 +114,59 @@ namespace Shared.Client.Tests
 
             LoginAction(I18NHelper.Localize("Warning.SignOutAfterIdle"));
             Assert.True(Center.AppSettings.Setup.SelectedProfile.RememberMe);
+        }
+
+        [Fact]
+        public void RememberedCredentialsSignInAgainAtTheNextStart()
+        {
+            SignIn();
+            Center.Shutdown();
+            _loop.Join();
+            _service.BusinessLogic.Dispose();
+
+            Start(true);
+            WaitConnected();
+        }
+
+        [Fact]
+        public void SamlSignInContinuesWithTheTokenTheIdentityProviderHandsBack()
+        {
+            UseProvider("Saml");
+            Pending<SamlLoginAction>().SubmitWithLinks(false);
+            WaitFor(() => Pending<SamlLoginAction>().LoginInProgress);
+
+            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var token = Context.SignToken(new JsonObject { ["jti"] = "saml-test", ["sub"] = "alice", ["saml"] = true, ["iat"] = now, ["exp"] = now + 60 });
+            Center.SetupLogic.AddProfile("sdp://saml?token=" + token);
+            WaitConnected();
+        }
+
+        [Fact]
+        public void NewDeviceIsOnBoardedWithTheOneTimePassword()
+        {
+            UseProvider("OnBoarding");
+            Pending<CredentialsLoginAction>().Submit("bob", "bob-pw", false);
+            var otp = Pending<OnBoardingOtpAction>();
+            otp.Otp = "000000";
+            otp.SubmitWithLinks(false);
+            WaitFor(() => otp.ExtraErrorMessage);
+
+            otp.Otp = Totp.Code(Context.Config.FindUser("bob").TotpSeed, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            otp.SubmitWithLinks(false);
+            WaitConnected();
+        }
+
+        [Fact]
+        public void StoredCertificateSignsIn()
+        {
+            SignIn();
+            Center.Logout(null, false);
+            LoginAction();
+            UseProvider("Certificate");
+            var login = WaitFor(() => Center.GetPendingConsumerActions().OfType<CertificateLoginAction>().FirstOrDefault(a => a.Certificates.Count == 1));
+            login.SetCertificateThumbprint(login.Certificates[0].Id);
+            login.SubmitWithLinks(false);
+            WaitConnected();
         }
     }
 }
