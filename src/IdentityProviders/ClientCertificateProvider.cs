@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using Newtonsoft.Json.Linq;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Resources;
@@ -10,6 +11,11 @@ namespace Shared.Client.Logic.IdentityProviders
     public class ClientCertificateProvider : IdentityProvider
     {
         public SignedData SignedData { get; set; }
+
+        /// <summary>
+        /// The certificate chosen at sign-in; a password re-entry or a renewal signs with it anew.
+        /// </summary>
+        public X509Certificate2 Certificate { get; set; }
 
         public override string AuthenticationFailureMessage => DisplayMessages.CertificateFailed;
 

@@ -238,6 +238,7 @@ namespace Shared.Client.Logic.Components.Login
                 case ClientCertificateProvider certificateProvider when _action is CertificateLoginAction certificateAction:
                     var certificate = _secureStorage.FetchCertificates()
                         .FirstOrDefault(c => c.Thumbprint == certificateAction.SelectedCertificate?.Id);
+                    certificateProvider.Certificate = certificate;
                     certificateProvider.SignedData = certificate == null ? null : SignedData.Create(certificate);
                     break;
             }

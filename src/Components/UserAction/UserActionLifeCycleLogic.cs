@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Login.Tasks;
 using Shared.Client.Logic.Components.Ui;
@@ -28,7 +29,7 @@ namespace Shared.Client.Logic.Components.UserAction
     /// </summary>
     public class UserActionLifeCycleLogic : IRemedyConsumer
     {
-        private readonly IActionCenterProvider _actionCenter;
+        private readonly ActionCenter _actionCenter;
         private readonly IRemedyActionHandler _remedyActionHandler;
         private readonly IdentityProvider _identityProvider;
 
@@ -37,8 +38,10 @@ namespace Shared.Client.Logic.Components.UserAction
 
         private RenewUserAction _renewal;
         private System.Action _onRenewed;
+        private IUserAction _waitingForSamlToken;
+        private volatile string _samlToken;
 
-        public UserActionLifeCycleLogic(IActionCenterProvider actionCenter, IRemedyActionHandler remedyActionHandler,
+        public UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHandler remedyActionHandler,
             IdentityProvider identityProvider)
         {
             _actionCenter = actionCenter;
@@ -137,6 +140,13 @@ namespace Shared.Client.Logic.Components.UserAction
                     CheckOtpTask(otpAction);
                 }
             }
+
+            if (_samlToken != null && _waitingForSamlToken != null)
+            {
+                var action = _waitingForSamlToken;
+                _waitingForSamlToken = null;
+                Answer(action);
+            }
         }
 
         /// <summary>
@@ -150,6 +160,10 @@ namespace Shared.Client.Logic.Components.UserAction
                 Remove(action);
             }
             _renewal = null;
+            if (_waitingForSamlToken != null)
+            {
+                _actionCenter.SetupLogic.OnSamlTokenReceived -= HandleSamlToken;
+            }
         }
 
         private IUserAction CreateAction(object item)
@@ -212,7 +226,7 @@ namespace Shared.Client.Logic.Components.UserAction
                     return new EnterPasswordSamlAction(remedy.ActionIdentifier, saml.Name, remedy.Message, remedy.RemedyProperties);
                 case ClientCertificateProvider certificate:
                     return new EnterPasswordCertificateAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties,
-                        () => certificate.SignedData);
+                        () => SignedData.Create(certificate.Certificate));
                 default:
                     return new EnterPasswordCredentialsAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties);
             }
@@ -254,6 +268,11 @@ namespace Shared.Client.Logic.Components.UserAction
 
         private void Answer(IUserAction action)
         {
+            if ((action is EnterPasswordSamlAction || action is RenewSamlTokenAction) && !TakeSamlToken(action))
+            {
+                return;
+            }
+
             switch (action)
             {
                 case OtpAction otp:
@@ -292,6 +311,10 @@ namespace Shared.Client.Logic.Components.UserAction
                     {
                         provider.Credentials = new Credentials(provider.Credentials?.Username, credentials.Password);
                     }
+                    if (_identityProvider is ClientCertificateProvider certificateProvider)
+                    {
+                        certificateProvider.SignedData = SignedData.Create(certificateProvider.Certificate);
+                    }
                     // The prompt stays (processing) until the controller logic reports the result.
                     _onRenewed?.Invoke();
                     break;
@@ -304,6 +327,32 @@ namespace Shared.Client.Logic.Components.UserAction
                     Remove(action);
                     break;
             }
+        }
+
+        /// <summary>
+        /// A SAML answer needs a new token from the identity provider's page: without one the page is
+        /// opened, and the action is answered again once the page has handed the token back.
+        /// </summary>
+        private bool TakeSamlToken(IUserAction action)
+        {
+            var token = _samlToken;
+            if (token == null)
+            {
+                _waitingForSamlToken = action;
+                _actionCenter.SetupLogic.OnSamlTokenReceived += HandleSamlToken;
+                _actionCenter.Launch(_identityProvider.SeeOtherLocation, _identityProvider.Name);
+                return false;
+            }
+
+            _samlToken = null;
+            ((SamlProvider) _identityProvider).SamlToken = token;
+            return true;
+        }
+
+        private void HandleSamlToken(string samlToken)
+        {
+            _actionCenter.SetupLogic.OnSamlTokenReceived -= HandleSamlToken;
+            _samlToken = samlToken;
         }
 
         private void CheckPassword(IUserAction action, EnterPasswordInfo info)

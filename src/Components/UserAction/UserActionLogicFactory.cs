@@ -1,4 +1,4 @@
-using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.IdentityProviders;
 
@@ -9,10 +9,10 @@ namespace Shared.Client.Logic.Components.UserAction
     /// </summary>
     public class UserActionLogicFactory
     {
-        private readonly IActionCenterProvider _actionCenter;
+        private readonly ActionCenter _actionCenter;
         private readonly IRemedyActionHandler _remedyActionHandler;
 
-        public UserActionLogicFactory(IActionCenterProvider actionCenter, IRemedyActionHandler remedyActionHandler)
+        public UserActionLogicFactory(ActionCenter actionCenter, IRemedyActionHandler remedyActionHandler)
         {
             _actionCenter = actionCenter;
             _remedyActionHandler = remedyActionHandler;

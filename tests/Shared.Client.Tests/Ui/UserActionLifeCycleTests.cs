@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.IO;
+using System.Text.Json.Nodes;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.ControlChannel.Types;
@@ -15,9 +17,11 @@ using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.Profile;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Client.Types;
+using Shared.Http.Exceptions;
 using Stubs.Server;
 using Xunit;
 
@@ -192,6 +196,35 @@ namespace Shared.Client.Tests.Ui
             logic.Process();
             logic.Dispose();
             Assert.Empty(Pending);
+        }
+
+        [Fact]
+        public void SamlPasswordPromptWaitsForTheTokenOfTheIdentityProvidersPage()
+        {
+            var client = new ControllerClient();
+            client.LoginApi.InitializeController(_controller.Url, _controller.Context.CaFingerprint, "Saml", out var provider, out _);
+            var loginData = new LoginData { ControllerUrl = _controller.Url, IdentityProvider = provider };
+            Assert.Throws<HttpSeeOtherException>(() => client.LoginApi.Login(loginData, new AuthenticationDisplayMessages("")));
+            string SamlToken() => _controller.Context.SignToken(new JsonObject
+                { ["jti"] = Guid.NewGuid().ToString(), ["sub"] = "alice", ["saml"] = true, ["exp"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 60 });
+            ((SamlProvider) provider).SamlToken = SamlToken();
+            client.LoginApi.Login(loginData, new AuthenticationDisplayMessages(""));
+
+            _center.SetupLogic = new SetupLogic(Directory.CreateTempSubdirectory("saml").FullName);
+            string launched = null;
+            _center.OnAppShortcutLaunched += (uri, source, handled) => launched = uri;
+            var logic = new UserActionLogicFactory(_center, client.Api).Create(provider);
+            logic.Consume(new RemedyEnterPassword("Sign in again", Remedy("saml", provider.Id), "saml-1"));
+            logic.Process();
+            Pending.Single().Submit();
+            logic.Process();
+            Assert.Equal(provider.SeeOtherLocation, launched);
+            Assert.Single(Pending);
+
+            _center.SetupLogic.AddProfile("sdp://saml?token=" + SamlToken());
+            logic.Process();
+            Assert.Empty(Pending);
+            Assert.Contains("saml", client.Tokens.ClaimsToken.Info.Claims);
         }
     }
 }
