@@ -40,7 +40,7 @@ namespace Shared.Client.Logic.Components.Login
         private bool _initialized;
         private bool _disposed;
         private LoginAction _action;
-        private string _samlToken;
+        private volatile string _samlToken;
 
         public LoginLogic(LoginData loginData, bool shouldAutoLogin, bool isPlap, ControllerLoginApi controllerLoginApi,
             IActionCenterProvider actionCenter, IAppLauncher appLauncher, ISecureStorage secureStorage,
