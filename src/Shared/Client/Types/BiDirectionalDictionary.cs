@@ -31,13 +31,5 @@ namespace Shared.Client.Types
                 return id != null && _byId.TryGetValue(id, out var obj) ? obj : null;
             }
         }
-
-        public string GetId(T obj)
-        {
-            lock (_byId)
-            {
-                return obj != null && _byObject.TryGetValue(obj, out var id) ? id : null;
-            }
-        }
     }
 }
