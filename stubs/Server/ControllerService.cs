@@ -244,12 +244,7 @@ namespace Stubs.Server
             {
                 throw new HttpError(401, "Second factor not accepted");
             }
-            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var cookie = _context.SignToken(new JsonObject
-            {
-                ["jti"] = Guid.NewGuid().ToString(), ["sub"] = user.Name, ["device"] = (string) body["deviceId"],
-                ["iat"] = now, ["exp"] = now + 365 * 24 * 3600
-            });
+            var cookie = _context.CreateToken(user, 365 * 24 * 3600, new JsonObject { ["device"] = (string) body["deviceId"] });
             return AuthenticationResponse(user, cookie);
         }
 
@@ -277,9 +272,7 @@ namespace Stubs.Server
                 case "Push":
                     return new JsonObject { ["type"] = "push", ["sendPassword"] = false, ["timeout"] = 60 };
                 case "Radius":
-                    var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                    var state = _context.SignToken(new JsonObject
-                        { ["jti"] = Guid.NewGuid().ToString(), ["sub"] = user.Name, ["radius"] = true, ["iat"] = now, ["exp"] = now + 120 });
+                    var state = _context.CreateToken(user, 120, new JsonObject { ["radius"] = true });
                     return new JsonObject { ["type"] = "radius", ["state"] = state, ["message"] = "Enter the code from your authenticator." };
                 case "Fido2":
                     return new JsonObject { ["type"] = "fido2", ["pinRequired"] = user.Fido2Pin != null, ["timeout"] = 60 };
@@ -372,9 +365,7 @@ namespace Stubs.Server
             }
             var user = Config.FindUser(form["username"]);
             if (user == null || user.Password != form["password"]) throw new HttpError(401, "Invalid user name or password");
-            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var token = _context.SignToken(new JsonObject
-                { ["jti"] = Guid.NewGuid().ToString(), ["sub"] = user.Name, ["saml"] = true, ["iat"] = now, ["exp"] = now + 300 });
+            var token = _context.CreateToken(user, 300, new JsonObject { ["saml"] = true });
             var url = $"sdp://saml?token={token}";
             return $"<html><body><p>Signed in. Return to the client:</p><a id=\"token-url\" href=\"{url}\">{url}</a></body></html>";
         }

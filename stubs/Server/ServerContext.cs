@@ -158,11 +158,11 @@ namespace Stubs.Server
         /// <summary>Claims token: jti, sub (user name), dn, iat, exp, claims (suffixes earned by remedies).</summary>
         public string CreateClaimsToken(UserConfig user, IEnumerable<string> claims)
         {
-            return SignToken(NewPayload(user, new JsonObject
+            return CreateToken(user, Config.TokenLifetimeSeconds, new JsonObject
             {
                 ["dn"] = user.Dn,
                 ["claims"] = new JsonArray(claims.Distinct().Select(c => (JsonNode) c).ToArray())
-            }));
+            });
         }
 
         /// <summary>Entitlement token for one site: jti, sub, iat, exp, site (as in server.json, gateways included), entitlements.</summary>
@@ -171,21 +171,22 @@ namespace Stubs.Server
             var siteNode = System.Text.Json.JsonSerializer.SerializeToNode(site, ServerConfig.Json).AsObject();
             siteNode.Remove("entitlements");
             siteNode.Remove("remedies");
-            return SignToken(NewPayload(user, new JsonObject
+            return CreateToken(user, Config.TokenLifetimeSeconds, new JsonObject
             {
                 ["site"] = siteNode,
                 ["entitlements"] = new JsonArray(site.Entitlements.Select(e => (JsonNode) new JsonObject { ["name"] = e }).ToArray())
-            }));
+            });
         }
 
-        private JsonObject NewPayload(UserConfig user, JsonObject claims)
+        /// <summary>A signed token of the user: the given fields with jti, sub, iat and exp (lifetimeSeconds from now).</summary>
+        public string CreateToken(UserConfig user, long lifetimeSeconds, JsonObject fields)
         {
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            claims["jti"] = Guid.NewGuid().ToString();
-            claims["sub"] = user.Name;
-            claims["iat"] = now;
-            claims["exp"] = now + Config.TokenLifetimeSeconds;
-            return claims;
+            fields["jti"] = Guid.NewGuid().ToString();
+            fields["sub"] = user.Name;
+            fields["iat"] = now;
+            fields["exp"] = now + lifetimeSeconds;
+            return SignToken(fields);
         }
 
         public static string Base64Url(byte[] data)
