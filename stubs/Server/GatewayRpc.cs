@@ -124,21 +124,11 @@ namespace Stubs.Server
             return -1;
         }
 
-        /// <summary>Signed here (the payload signs to the same token), not revoked, not expired.</summary>
+        /// <summary>Signed here, not revoked, not expired.</summary>
         private int Verify(string token, int invalid, int expired, int revoked, out JsonObject payload)
         {
-            payload = null;
-            try
-            {
-                var parts = token.Split('.');
-                payload = JsonNode.Parse(ServerContext.FromBase64Url(parts[1])).AsObject();
-                if (parts.Length != 3 || _context.SignToken(payload) != token) return invalid;
-            }
-            catch (Exception)
-            {
-                return invalid;
-            }
-
+            payload = _context.ReadSignedToken(token);
+            if (payload == null) return invalid;
             if (_context.RevokedTokenIds.ContainsKey((string) payload["jti"])) return revoked;
             return (long) payload["exp"] < DateTimeOffset.UtcNow.ToUnixTimeSeconds() ? expired : -1;
         }

@@ -146,13 +146,19 @@ namespace Stubs.Server
         /// <summary>The payload of a token signed here, or null when the signature is wrong, it has expired or it was revoked.</summary>
         public JsonObject ReadToken(string token)
         {
+            var payload = ReadSignedToken(token);
+            if (payload == null || (long) payload["exp"] < DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return null;
+            return RevokedTokenIds.ContainsKey((string) payload["jti"]) ? null : payload;
+        }
+
+        /// <summary>The payload of a token signed here, expired or revoked alike; null when the signature is wrong.</summary>
+        public JsonObject ReadSignedToken(string token)
+        {
             var parts = token?.Split('.');
             if (parts == null || parts.Length != 3) return null;
             var signature = Base64Url(HMACSHA256.HashData(_tokenKey, Encoding.UTF8.GetBytes(parts[0] + "." + parts[1])));
             if (!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(signature), Encoding.ASCII.GetBytes(parts[2]))) return null;
-            var payload = JsonNode.Parse(FromBase64Url(parts[1])).AsObject();
-            if ((long) payload["exp"] < DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return null;
-            return RevokedTokenIds.ContainsKey((string) payload["jti"]) ? null : payload;
+            return JsonNode.Parse(FromBase64Url(parts[1])).AsObject();
         }
 
         /// <summary>Claims token: jti, sub (user name), dn, iat, exp, claims (suffixes earned by remedies).</summary>
