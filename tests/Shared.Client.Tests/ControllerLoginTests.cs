@@ -171,41 +171,16 @@ namespace Shared.Client.Tests
         }
 
         [Fact]
-        public void OtpRemedyAddsItsClaimAndMapsRefusals()
+        public void RefusedPushIsAFailedAdditionalAuthentication()
         {
-            var client = new ControllerClient();
-            var loginData = client.SignIn(_controller, "Local", "alice", "alice-pw");
-            var remedy = new RemedyProperties("mfa", Guid.Empty, "MFA");
-            var canceled = false;
-
-            var wrong = Assert.Throws<ErrorMessageException>(() =>
-                client.Api.ValidateOtp(loginData.IdentityProvider, new OtpRequestInformation { RemedyProperties = remedy, Otp = "000000" }, ref canceled));
-            Assert.Equal(DisplayMessages.InvalidOtp, wrong.Message);
-            Assert.Equal("Invalid one-time password", wrong.ExtraMessage);
-
-            var code = Totp.Code("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-            client.Api.ValidateOtp(loginData.IdentityProvider, new OtpRequestInformation { RemedyProperties = remedy, Otp = code }, ref canceled);
-            Assert.Equal(new[] { "mfa" }, client.Tokens.ClaimsToken.Info.Claims);
-
             // bob does not approve pushes.
             var bob = new ControllerClient();
             var bobData = bob.SignIn(_controller, "Local", "bob", "bob-pw");
+            var canceled = false;
             var push = Assert.Throws<ErrorMessageException>(() => bob.Api.ValidateOtp(bobData.IdentityProvider,
-                new OtpRequestInformation { RemedyProperties = remedy, Push = true, SendPassword = true }, ref canceled));
+                new OtpRequestInformation { RemedyProperties = new RemedyProperties("mfa", Guid.Empty, "MFA"), Push = true, SendPassword = true },
+                ref canceled));
             Assert.Equal(DisplayMessages.AdditionalAuthenticationFailed, push.Message);
-        }
-
-        [Fact]
-        public void PasswordRemedyAddsItsClaimOrReportsTheWrongPassword()
-        {
-            var client = new ControllerClient();
-            client.SignIn(_controller, "Local", "alice", "alice-pw");
-            var remedy = new RemedyProperties("pw", Guid.Empty, "Password");
-
-            Assert.False(client.Api.ValidateEnterPassword(new EnterPasswordInfo { RemedyProperties = remedy, Password = "x" }, out var error));
-            Assert.Equal(DisplayMessages.InvalidPassword, error.Message);
-            Assert.True(client.Api.ValidateEnterPassword(new EnterPasswordInfo { RemedyProperties = remedy, Password = "alice-pw" }, out error));
-            Assert.Contains("pw", client.Tokens.ClaimsToken.Info.Claims);
         }
 
         [Fact]

@@ -107,12 +107,13 @@ namespace Shared.Client.Tests.Ui
             logic.Process();
             Assert.Equal(ActionState.WaitingForInput, otp.State);
             Assert.Equal(DisplayMessages.InvalidOtp, otp.ErrorMessage.Message);
+            Assert.Equal("Invalid one-time password", otp.ExtraErrorMessage.Message);
 
             otp.Otp = Totp.Code(otp.Secret, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             otp.Submit();
             logic.Process();
             Assert.Empty(Pending);
-            Assert.Contains("mfa", client.Tokens.ClaimsToken.Info.Claims);
+            Assert.Equal(new[] { "mfa" }, client.Tokens.ClaimsToken.Info.Claims);
         }
 
         [Fact]
