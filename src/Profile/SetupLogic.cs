@@ -1,8 +1,8 @@
 using System;
-using System.IO;
 using System.Web;
 using Newtonsoft.Json.Linq;
 using Shared.Base.Types;
+using Shared.Client.App.Configuration;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using Shared.Debug;
@@ -38,8 +38,8 @@ namespace Shared.Client.Logic.Profile
 
         public SetupLogic(string dataFolder)
         {
-            _settingsPath = Path.Combine(dataFolder, "settings.json");
-            _setup = ReadSettings()[SetupKey]?.ToObject<Setup>() ?? new Setup();
+            _settingsPath = SettingsFile.PathIn(dataFolder);
+            _setup = SettingsFile.Read(_settingsPath)[SetupKey]?.ToObject<Setup>() ?? new Setup();
             _setup.Owner = this;
         }
 
@@ -151,17 +151,9 @@ namespace Shared.Client.Logic.Profile
             lock (_lock)
             {
                 change();
-                var settings = ReadSettings();
-                settings[SetupKey] = JObject.FromObject(_setup);
-                Directory.CreateDirectory(Path.GetDirectoryName(_settingsPath));
-                File.WriteAllText(_settingsPath, settings.ToString());
+                SettingsFile.Update(_settingsPath, settings => settings[SetupKey] = JObject.FromObject(_setup));
             }
             OnSetupUpdated?.Invoke();
-        }
-
-        private JObject ReadSettings()
-        {
-            return File.Exists(_settingsPath) ? JObject.Parse(File.ReadAllText(_settingsPath)) : new JObject();
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Shared.Client.App.Configuration
 
         public SettingsManager(string dataFolder)
         {
-            _path = Path.Combine(dataFolder, "settings.json");
+            _path = SettingsFile.PathIn(dataFolder);
             if (File.Exists(_path))
             {
                 JsonConvert.PopulateObject(File.ReadAllText(_path), this);
@@ -84,9 +84,7 @@ namespace Shared.Client.App.Configuration
 
         private void Save()
         {
-            var settings = File.Exists(_path) ? JObject.Parse(File.ReadAllText(_path)) : new JObject();
-            settings.Merge(JObject.FromObject(this));
-            File.WriteAllText(_path, settings.ToString());
+            SettingsFile.Update(_path, settings => settings.Merge(JObject.FromObject(this)));
         }
     }
 }
