@@ -5,7 +5,6 @@ using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic;
 using Shared.Proxy;
-using Stubs.Server;
 using Xunit;
 
 namespace Shared.Client.Tests
@@ -14,39 +13,41 @@ namespace Shared.Client.Tests
     /// From a sign-in at the stand-in controller to tunnels up at its gateways, through the site
     /// status provider, the driver logic and the device.
     /// </summary>
-    public class VpnDriverLogicTests
+    public class VpnDriverLogicTests : IClassFixture<GatewayTests.StandIn>
     {
+        private readonly GatewayTests.StandIn _standIn;
+
+        public VpnDriverLogicTests(GatewayTests.StandIn standIn)
+        {
+            _standIn = standIn;
+        }
+
         [Fact]
         public void SignedInSites_AreDeployedAndReportedConnected()
         {
-            using (var controller = StandInController.With(config => config.Sites.ForEach(site => site.Gateways.ForEach(gateway => gateway.Port = 0))))
+            var client = new ControllerClient();
+            var loginData = client.SignIn(_standIn.Controller, "Local", "alice", "alice-pw");
+            var device = new ProxyVpnDevice();
+            var siteStatusProvider = new SiteStatusProviderFactory(client.Tokens, client.Api).Create(loginData);
+            var driver = new VpnDriverLogicFactory(device, client.Certificates).Create(siteStatusProvider);
+            SessionDetailsContract sessionDetails = null;
+            driver.OnVpnDriverSettingsChanged += details => sessionDetails = details;
+            siteStatusProvider.UpdateSiteConfig();
+
+            ProxyVpnDeviceTests.WaitFor(() =>
             {
-                var gateways = GatewayServer.Start(controller.Context);
-                var client = new ControllerClient();
-                var loginData = client.SignIn(controller, "Local", "alice", "alice-pw");
-                var device = new ProxyVpnDevice();
-                var siteStatusProvider = new SiteStatusProviderFactory(client.Tokens, client.Api).Create(loginData);
-                var driver = new VpnDriverLogicFactory(device, client.Certificates).Create(siteStatusProvider);
-                SessionDetailsContract sessionDetails = null;
-                driver.OnVpnDriverSettingsChanged += details => sessionDetails = details;
-                siteStatusProvider.UpdateSiteConfig();
-
-                ProxyVpnDeviceTests.WaitFor(() =>
-                {
-                    driver.Process(Time.GetTimeInSecondsSinceStart());
-                    return driver.Status == LogicStatus.Running && siteStatusProvider.Sites.Statuses.Count(s => s.Value.Status == "Up") == 2;
-                }, 20);
                 driver.Process(Time.GetTimeInSecondsSinceStart());
+                return driver.Status == LogicStatus.Running && siteStatusProvider.Sites.Statuses.Count(s => s.Value.Status == "Up") == 2;
+            }, 20);
+            driver.Process(Time.GetTimeInSecondsSinceStart());
 
-                Assert.True(sessionDetails.Connected);
-                Assert.Equal("10.10.255.2", sessionDetails.Ip4);
-                Assert.Equal("fd00:20::2", sessionDetails.Ip6);
-                Assert.Equal("Site A", SdpProxyWrapper.RouteLookup(ProxyVpnDeviceTests.ProxyOf(device), "10.10.0.1"));
+            Assert.True(sessionDetails.Connected);
+            Assert.Equal("10.10.255.2", sessionDetails.Ip4);
+            Assert.Equal("fd00:20::2", sessionDetails.Ip6);
+            Assert.Equal("Site A", SdpProxyWrapper.RouteLookup(ProxyVpnDeviceTests.ProxyOf(device), "10.10.0.1"));
 
-                driver.Dispose();
-                ProxyVpnDeviceTests.WaitFor(() => gateways.Connections.Values.All(tunnels => tunnels.IsEmpty));
-                gateways.Stop();
-            }
+            driver.Dispose();
+            ProxyVpnDeviceTests.WaitFor(() => _standIn.Gateways.Connections.Values.All(tunnels => tunnels.IsEmpty));
         }
     }
 }
