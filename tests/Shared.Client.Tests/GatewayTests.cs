@@ -42,7 +42,7 @@ namespace Shared.Client.Tests
 
             public StandInController Controller { get; }
 
-            public GatewayServer Gateways { get; }
+            public GatewayServer Gateways { get; set; }
 
             public void Dispose()
             {
@@ -257,6 +257,22 @@ namespace Shared.Client.Tests
             // The next token goes out with update-tokens; the gateway's NoSession makes the client log in again.
             _client.Tokens.ClaimsToken = _client.Tokens.ClaimsToken;
             TickUntil(() => session.ClaimsTokenId == _client.Tokens.ClaimsToken.Info.TokenId);
+        }
+
+        [Fact]
+        public void DroppedTunnelTurnsTheSites_AndTheirReturnLogsTheControlChannelsInAgain()
+        {
+            Start();
+            // The device does not reconnect a tunnel that closes while it is still deploying.
+            TickUntil(() => AllSitesConnected() && !_device.IsRedeploying);
+            // Refused from now on, the device's own re-login included: only a login of the client's
+            // control channel of Site B (one gateway, so no failover) makes the refusal reach the token provider.
+            Context.RevokedTokenIds[_client.Tokens.GetEntitlementToken("Site B").TokenId] = true;
+            _standIn.Gateways.Stop();
+            TickUntil(() => _sites.GetSites().All(site => !site.Connected));
+
+            _standIn.Gateways = GatewayServer.Start(Context);
+            TickUntil(() => _client.Tokens.EntitlementTokensValidity == TokenValidity.Expired);
         }
 
         [Fact]

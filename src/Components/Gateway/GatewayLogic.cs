@@ -89,8 +89,13 @@ namespace Shared.Client.Logic.Components.Gateway
 			_controlChannelReconnectTimeout.TimeoutBehavior = behavior;
 		}
 
+		/// <summary>
+		/// The gateway holds no session of this client any more: not signed in until the next
+		/// login succeeds.
+		/// </summary>
 		public void ForceReconnect()
 		{
+			IsConnected = false;
 			_tokenAction = TokenActions.Login;
 		}
 

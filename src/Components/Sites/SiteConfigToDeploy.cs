@@ -15,7 +15,7 @@ namespace Shared.Client.Logic.Components.Sites
         {
             return new Dictionary<string, SiteStatus>
             {
-                [site] = new SiteStatus { Host = gatewayHost, Ip = gatewayIp, Status = status.ToString(), ErrorCode = (uint)error }
+                [site] = new SiteStatus { GatewayId = gatewayId, Host = gatewayHost, Ip = gatewayIp, Status = status.ToString(), ErrorCode = (uint)error }
             };
         }
     }

@@ -62,7 +62,7 @@ namespace Shared.Client.Logic.Components.Sites
             {
                 foreach (var status in sites.Statuses)
                 {
-                    copy.Statuses[status.Key] = new SiteStatus { Host = status.Value.Host, Ip = status.Value.Ip, Status = status.Value.Status, ErrorCode = status.Value.ErrorCode };
+                    copy.Statuses[status.Key] = new SiteStatus { GatewayId = status.Value.GatewayId, Host = status.Value.Host, Ip = status.Value.Ip, Status = status.Value.Status, ErrorCode = status.Value.ErrorCode };
                 }
             }
             Sites = copy;

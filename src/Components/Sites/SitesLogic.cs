@@ -4,9 +4,12 @@ using System.Linq;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
+using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Tokens;
 using Shared.Client.Vpn;
 using Shared.Debug;
+using Shared.Vpn;
 
 namespace Shared.Client.Logic.Components.Sites
 {
@@ -24,6 +27,11 @@ namespace Shared.Client.Logic.Components.Sites
         /// </summary>
         private readonly Dictionary<string, IGatewayLogic> _gatewayLogics = new Dictionary<string, IGatewayLogic>();
         private readonly Dictionary<string, ClientAppSource> _clientAppSources = new Dictionary<string, ClientAppSource>();
+
+        /// <summary>
+        /// Sites whose tunnel the device last reported Up.
+        /// </summary>
+        private readonly HashSet<string> _tunnelsUp = new HashSet<string>();
 
         public SitesLogic(IGatewayLogicFactory gatewayLogicFactory, ITokenProvider tokenProvider)
         {
@@ -44,16 +52,16 @@ namespace Shared.Client.Logic.Components.Sites
         public void SynchronizeSites(Types.Sites sites, Time currentTime)
         {
             // The device changes the statuses under this lock.
-            var hosts = new Dictionary<string, string>();
+            var statuses = new Dictionary<string, SiteStatus>();
             if (sites != null)
             {
                 lock (sites)
                 {
-                    hosts = sites.Statuses.ToDictionary(status => status.Key, status => status.Value?.Host);
+                    statuses = sites.Statuses.ToDictionary(status => status.Key, status => status.Value ?? new SiteStatus());
                 }
             }
 
-            var siteNames = hosts.Keys.ToList();
+            var siteNames = statuses.Keys.ToList();
 
             foreach (var removed in _gatewayLogics.Keys.Except(siteNames).ToList())
             {
@@ -61,15 +69,34 @@ namespace Shared.Client.Logic.Components.Sites
                 _gatewayLogics[removed]?.Dispose();
                 _gatewayLogics.Remove(removed);
                 _clientAppSources.Remove(removed);
+                _tunnelsUp.Remove(removed);
             }
 
             foreach (var siteName in siteNames)
             {
+                var status = statuses[siteName];
                 _gatewayLogics.TryGetValue(siteName, out var gatewayLogic);
+                // A failover moves the tunnel to another gateway, whose control channel is then used.
+                if (gatewayLogic != null && status.GatewayId != null && gatewayLogic.GatewayName != FindGateway(siteName, status.GatewayId)?.Name)
+                {
+                    gatewayLogic.Dispose();
+                    gatewayLogic = null;
+                }
+
                 if (gatewayLogic == null)
                 {
-                    gatewayLogic = CreateGatewayLogic(siteName, hosts[siteName]);
+                    gatewayLogic = CreateGatewayLogic(siteName, status.GatewayId);
                     _gatewayLogics[siteName] = gatewayLogic;
+                }
+
+                if (status.Status != nameof(VpnSiteStatus.Up))
+                {
+                    _tunnelsUp.Remove(siteName);
+                }
+                else if (_tunnelsUp.Add(siteName))
+                {
+                    // The gateway behind a new tunnel may hold no session of this client.
+                    gatewayLogic?.ForceReconnect();
                 }
 
                 gatewayLogic?.Process(currentTime);
@@ -82,7 +109,7 @@ namespace Shared.Client.Logic.Components.Sites
         /// </summary>
         public List<Site> GetSites()
         {
-            return _gatewayLogics.Select(entry => new Site { Name = entry.Key, Connected = entry.Value?.IsConnected ?? false }).ToList();
+            return _gatewayLogics.Select(entry => new Site { Name = entry.Key, Connected = _tunnelsUp.Contains(entry.Key) && (entry.Value?.IsConnected ?? false) }).ToList();
         }
 
         public void Dispose()
@@ -94,15 +121,21 @@ namespace Shared.Client.Logic.Components.Sites
 
             _gatewayLogics.Clear();
             _clientAppSources.Clear();
+            _tunnelsUp.Clear();
         }
 
         /// <summary>
-        /// The gateway whose host the tunnel reports, else the site's first gateway.
+        /// The site's gateway of the id the tunnel reports, else its first gateway.
         /// </summary>
-        private IGatewayLogic CreateGatewayLogic(string siteName, string host)
+        private GatewayInfo FindGateway(string siteName, string gatewayId)
         {
             var gateways = _tokenProvider.GetEntitlementToken(siteName)?.SiteInfo.Gateways;
-            var gateway = gateways?.Find(info => info.Host == host) ?? gateways?.FirstOrDefault();
+            return gateways?.Find(info => info.Id.ToString() == gatewayId) ?? gateways?.FirstOrDefault();
+        }
+
+        private IGatewayLogic CreateGatewayLogic(string siteName, string gatewayId)
+        {
+            var gateway = FindGateway(siteName, gatewayId);
             if (gateway == null)
             {
                 return null;
