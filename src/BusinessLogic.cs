@@ -18,6 +18,7 @@ using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Exceptions;
@@ -755,12 +756,16 @@ namespace Shared.Client.Logic
         }
 
         /// <summary>
-        /// Only a failed launch is reported. It uses the user-action lifecycle, which is null
-        /// outside the logged-in state.
+        /// Only a failed launch is reported: through the user-action lifecycle when logged in, else
+        /// (the identity provider's page at sign-in) straight to the ActionCenter.
         /// </summary>
         private void HandleAppShortcutLaunched(string uri, string source, bool succeeded)
         {
-            if (!succeeded)
+            if (!succeeded && _userActionLifeCycleLogic == null)
+            {
+                _actionCenterProvider.RequestNewInput(new UnsupportedShortcutAction(source));
+            }
+            else if (!succeeded)
             {
                 _userActionLifeCycleLogic.Consume(new UnsupportedShortcutConsumable(source));
             }

@@ -7,6 +7,7 @@ using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Connection;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Resources;
 using Stubs.Server;
@@ -36,7 +37,7 @@ namespace Shared.Client.Tests
 
         private void Start(bool autoLogin)
         {
-            _service = new ClientService(_folder, 0);
+            _service = new ClientService(_folder, 0, new DummyShortcutHandler());
             _loop = new Thread(_service.BusinessLogic.Start);
             _loop.Start();
             Center.Ready(new ReadyParams { AutoLogin = autoLogin });

@@ -11,6 +11,7 @@ using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction.Types;
 using StreamJsonRpc;
@@ -33,7 +34,7 @@ namespace Shared.Client.Tests
 
         public EmpowerRpcServiceTests()
         {
-            var service = new ClientService(_folder, 0);
+            var service = new ClientService(_folder, 0, new DummyShortcutHandler());
             _actionCenter = service.ActionCenter;
             _listener = service.UiConnection;
             _actionCenter.OnReady += p => _events.Add($"ready {p.AutoLogin}");

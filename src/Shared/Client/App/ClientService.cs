@@ -30,12 +30,15 @@ namespace Shared.Client.App
     {
         private const int ControllerConnectionTimeout = 10;
 
-        public ClientService(string dataFolder, int? uiPort = null)
+        /// <summary>
+        /// URLs go to the desktop's opener unless another shortcut handler is given.
+        /// </summary>
+        public ClientService(string dataFolder, int? uiPort = null, IShortcutHandler shortcutHandler = null)
         {
             Directory.CreateDirectory(dataFolder);
             var settingsManager = new SettingsManager(dataFolder);
             var secureStorage = new FileSecureStorage(dataFolder);
-            ActionCenter = new ActionCenter(new DummyShortcutHandler(), ClientType.Desktop);
+            ActionCenter = new ActionCenter(shortcutHandler ?? new DesktopShortcutHandler(), ClientType.Desktop);
             var empowerActionCenter = EmpowerActionCenter = new EmpowerActionCenter(ActionCenter);
             var tokenProvider = TokenProvider = new TokenProvider();
             var certificateProvider = new CertificateProvider(secureStorage);
