@@ -130,11 +130,19 @@ namespace Shared.Client.Tests
         }
 
         [Fact]
-        public void SamlSignInContinuesWithTheTokenTheIdentityProviderHandsBack()
+        public void SamlSignInOpensThePageAgainAfterARefusedTokenAndContinuesWithAGoodOne()
         {
+            var pages = 0;
+            Center.OnAppShortcutLaunched += (_, _, _) => pages++;
             UseProvider("Saml");
-            Pending<SamlLoginAction>().SubmitWithLinks(false);
-            WaitFor(() => Pending<SamlLoginAction>().LoginInProgress);
+            var saml = Pending<SamlLoginAction>();
+            saml.SubmitWithLinks(false);
+            WaitFor(() => saml.LoginInProgress);
+
+            Center.SetupLogic.AddProfile("sdp://saml?token=garbled");
+            WaitFor(() => saml.ErrorMessage != null && !saml.LoginInProgress);
+            saml.SubmitWithLinks(false);
+            WaitFor(() => pages == 2);
 
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var token = Context.SignToken(new JsonObject { ["jti"] = "saml-test", ["sub"] = "alice", ["saml"] = true, ["iat"] = now, ["exp"] = now + 60 });

@@ -283,6 +283,12 @@ namespace Shared.Client.Logic.Components.Login
                 _actionCenter.RemoveRequest(_action, true);
             }
             _action = action;
+            if (action is SamlLoginAction samlAction)
+            {
+                // The next submission opens the identity provider's page again, without the refused token.
+                samlAction.LoginInProgress = false;
+                _loginData.IdentityProvider.DiscardToken();
+            }
             action.ErrorMessage = string.IsNullOrEmpty(error) ? null : new ErrorMessage(error);
             action.Authenticating = false;
             _actionCenter.RequestNewInput(action);
