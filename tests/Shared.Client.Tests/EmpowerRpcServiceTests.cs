@@ -189,14 +189,18 @@ namespace Shared.Client.Tests
             Assert.True(check(action));
         }
 
-        [Fact]
-        public async Task AnActivatedPromptIsShownUntilDeactivated()
+        [Theory]
+        [InlineData(ConnectionStatus.Idle, "Login")]
+        [InlineData(ConnectionStatus.Connected, "Connected")]
+        public async Task AnActivatedPromptIsShownUntilDeactivated(ConnectionStatus status, string view)
         {
             _actionCenter.SetupLogic.AddProfile(ProfileUrl);
+            _actionCenter.ConnectionStatus = status;
             using var ui = Connect();
             _actionCenter.RequestNewInput(new ReasonAction("r1", "reason", "why?", "gw"));
             await ui.Rpc.InvokeAsync<JToken>("activateUserAction", "r1");
-            await ui.WaitForState(s => s["data"]["activeAction"]?["id"]?.ToString() == "r1" && s["data"]["actions"][0]["type"].ToString() == "reason");
+            await ui.WaitForState(s => s["view"].ToString() == view && s["data"]["activeAction"]?["id"]?.ToString() == "r1" &&
+                s["data"]["actions"][0]["type"].ToString() == "reason");
             await ui.Rpc.InvokeAsync<JToken>("deactivateUserAction", "r1");
             await ui.WaitForState(s => s["data"]["activeAction"] == null || s["data"]["activeAction"].Type == JTokenType.Null);
         }

@@ -54,7 +54,15 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
         public ModelData GetModel(IViewAction viewAction)
         {
             var view = ConnectionStatusToViewParser.Parse(ActionCenter.ConnectionStatus, ActionCenter.AppSettings.Setup, viewAction);
-            return new ModelData(view, ActionCenter);
+            return new ModelData(view, ActionCenter, GetActivePrompt(viewAction));
+        }
+
+        /// <summary>
+        /// The prompt a connection activated, in the form the UI reads, while it is still pending.
+        /// </summary>
+        public object GetActivePrompt(IViewAction viewAction)
+        {
+            return ToContract(ActionCenter.GetPendingConsumerActions().FirstOrDefault(a => ReferenceEquals(a, viewAction?.UserAction)));
         }
 
         /// <summary>

@@ -3,7 +3,7 @@ using Shared.Client.App.Connection.LiveApps.Empower.View.Data;
 namespace Shared.Client.App.Connection.LiveApps.Empower.View
 {
     /// <summary>
-    /// The screen while signed in: sites, session, entitlements, apps and the pending prompts.
+    /// The screen while signed in: sites, session, entitlements, apps, the pending prompts and the activated one.
     /// </summary>
     public class ConnectedView
     {
@@ -23,7 +23,8 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View
                 siteEntitlements = model.SiteEntitlements,
                 ringfenceRules = model.RingfenceRules,
                 apps = model.AppShortcutStore,
-                actions = _empowerActionCenter.GetPendingPrompts()
+                actions = _empowerActionCenter.GetPendingPrompts(),
+                activeAction = model.ActiveAction
             };
         }
     }

@@ -26,7 +26,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View
                 settings = actionCenter.AppSettings,
                 login = EmpowerActionCenter.ToContract(actions.OfType<LoginAction>().FirstOrDefault()),
                 actions = _empowerActionCenter.GetPendingPrompts(),
-                activeAction = EmpowerActionCenter.ToContract(actions.FirstOrDefault(a => ReferenceEquals(a, viewAction?.UserAction)))
+                activeAction = _empowerActionCenter.GetActivePrompt(viewAction)
             };
         }
     }

@@ -21,7 +21,12 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data
         public List<RingfenceRuleContract> RingfenceRules { get; }
         public AppShortcutStore AppShortcutStore { get; }
 
-        public ModelData(ModelViewType view, ActionCenter actionCenter)
+        /// <summary>
+        /// The prompt the connection activated, while it is pending.
+        /// </summary>
+        public object ActiveAction { get; }
+
+        public ModelData(ModelViewType view, ActionCenter actionCenter, object activeAction)
         {
             View = view;
             Sites = actionCenter.Sites;
@@ -29,6 +34,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data
             SiteEntitlements = actionCenter.SiteEntitlements;
             RingfenceRules = actionCenter.RingfenceRules;
             AppShortcutStore = actionCenter.AppShortcutStore;
+            ActiveAction = activeAction;
         }
     }
 }
