@@ -6,6 +6,7 @@ using System.Threading;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Connection;
+using Shared.Client.App.Connection.LiveApps.Empower.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -148,6 +149,18 @@ namespace Shared.Client.Tests
             var token = Context.SignToken(new JsonObject { ["jti"] = "saml-test", ["sub"] = "alice", ["saml"] = true, ["iat"] = now, ["exp"] = now + 60 });
             Center.SetupLogic.AddProfile("sdp://saml?token=" + token);
             WaitConnected();
+        }
+
+        [Fact]
+        public void WipeLeavesNoDataAndTheNextStartShowsTheSetup()
+        {
+            SignIn();
+            Dispose();
+
+            Assert.Equal(0, Program.Main(new[] { _folder, "--wipe" }));
+            Assert.Empty(Directory.GetFiles(_folder));
+            Start(false);
+            Assert.Equal(ModelViewType.Setup, _service.EmpowerActionCenter.GetModel(null).View);
         }
 
         [Fact]
