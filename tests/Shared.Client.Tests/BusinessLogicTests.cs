@@ -6,7 +6,9 @@ using System.Threading;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Connection;
+using Shared.Client.App.Connection.LiveApps.Empower.Types;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Resources;
 using Stubs.Server;
@@ -36,7 +38,7 @@ namespace Shared.Client.Tests
 
         private void Start(bool autoLogin)
         {
-            _service = new ClientService(_folder, 0);
+            _service = new ClientService(_folder, 0, new DummyShortcutHandler());
             _loop = new Thread(_service.BusinessLogic.Start);
             _loop.Start();
             Center.Ready(new ReadyParams { AutoLogin = autoLogin });
@@ -129,16 +131,36 @@ namespace Shared.Client.Tests
         }
 
         [Fact]
-        public void SamlSignInContinuesWithTheTokenTheIdentityProviderHandsBack()
+        public void SamlSignInOpensThePageAgainAfterARefusedTokenAndContinuesWithAGoodOne()
         {
+            var pages = 0;
+            Center.OnAppShortcutLaunched += (_, _, _) => pages++;
             UseProvider("Saml");
-            Pending<SamlLoginAction>().SubmitWithLinks(false);
-            WaitFor(() => Pending<SamlLoginAction>().LoginInProgress);
+            var saml = Pending<SamlLoginAction>();
+            saml.SubmitWithLinks(false);
+            WaitFor(() => saml.LoginInProgress);
+
+            Center.SetupLogic.AddProfile("sdp://saml?token=garbled");
+            WaitFor(() => saml.ErrorMessage != null && !saml.LoginInProgress);
+            saml.SubmitWithLinks(false);
+            WaitFor(() => pages == 2);
 
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var token = Context.SignToken(new JsonObject { ["jti"] = "saml-test", ["sub"] = "alice", ["saml"] = true, ["iat"] = now, ["exp"] = now + 60 });
             Center.SetupLogic.AddProfile("sdp://saml?token=" + token);
             WaitConnected();
+        }
+
+        [Fact]
+        public void WipeLeavesNoDataAndTheNextStartShowsTheSetup()
+        {
+            SignIn();
+            Dispose();
+
+            Assert.Equal(0, Program.Main(new[] { _folder, "--wipe" }));
+            Assert.Empty(Directory.GetFiles(_folder));
+            Start(false);
+            Assert.Equal(ModelViewType.Setup, _service.EmpowerActionCenter.GetModel(null).View);
         }
 
         [Fact]

@@ -11,6 +11,7 @@ using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction.Types;
 using StreamJsonRpc;
@@ -33,7 +34,7 @@ namespace Shared.Client.Tests
 
         public EmpowerRpcServiceTests()
         {
-            var service = new ClientService(_folder, 0);
+            var service = new ClientService(_folder, 0, new DummyShortcutHandler());
             _actionCenter = service.ActionCenter;
             _listener = service.UiConnection;
             _actionCenter.OnReady += p => _events.Add($"ready {p.AutoLogin}");
@@ -188,14 +189,18 @@ namespace Shared.Client.Tests
             Assert.True(check(action));
         }
 
-        [Fact]
-        public async Task AnActivatedPromptIsShownUntilDeactivated()
+        [Theory]
+        [InlineData(ConnectionStatus.Idle, "Login")]
+        [InlineData(ConnectionStatus.Connected, "Connected")]
+        public async Task AnActivatedPromptIsShownUntilDeactivated(ConnectionStatus status, string view)
         {
             _actionCenter.SetupLogic.AddProfile(ProfileUrl);
+            _actionCenter.ConnectionStatus = status;
             using var ui = Connect();
             _actionCenter.RequestNewInput(new ReasonAction("r1", "reason", "why?", "gw"));
             await ui.Rpc.InvokeAsync<JToken>("activateUserAction", "r1");
-            await ui.WaitForState(s => s["data"]["activeAction"]?["id"]?.ToString() == "r1" && s["data"]["actions"][0]["type"].ToString() == "reason");
+            await ui.WaitForState(s => s["view"].ToString() == view && s["data"]["activeAction"]?["id"]?.ToString() == "r1" &&
+                s["data"]["actions"][0]["type"].ToString() == "reason");
             await ui.Rpc.InvokeAsync<JToken>("deactivateUserAction", "r1");
             await ui.WaitForState(s => s["data"]["activeAction"] == null || s["data"]["activeAction"].Type == JTokenType.Null);
         }
