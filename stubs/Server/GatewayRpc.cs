@@ -1,9 +1,10 @@
-// Stand-in gateways: the JSON-RPC control channel of one client tunnel (issue 6). The tunnel code hands it each
+// Stand-in gateways: the JSON-RPC control channel of one client tunnel. The tunnel code hands it each
 // JSON-RPC message the client sends and gives it a way to send messages back. It answers login and update-tokens
 // by checking the tokens (signature, expiry, revocation, site, user) and replies true or the gateway error code;
-// while the claims token lacks a claim the site's remedies ask for, it sends those remedies; it sends the site's
-// apps (app-update) and a token-renewal-notification before the claims token expires. Typed commands:
-// revoke-token <jti> [seconds], remove-session <user>, message <text>.
+// while the claims token lacks a claim the site's remedies ask for, it sends those remedies (each under one action
+// identifier for the session, a display message once); it sends the site's apps (app-update) and a
+// token-renewal-notification before the claims token expires. Typed commands: revoke-token <jti> [seconds],
+// remove-session <user>, message <text>.
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -28,6 +29,8 @@ namespace Stubs.Server
         private readonly ServerContext _context;
         private readonly SiteConfig _site;
         private readonly Action<string> _send;
+        /// <summary>Action identifier of each remedy sent in this session, until its claim is earned.</summary>
+        private readonly ConcurrentDictionary<RemedyConfig, string> _remedyIds = new ConcurrentDictionary<RemedyConfig, string>();
         private JsonObject _claims;
         private JsonObject _entitlement;
         private Timer _renewalTimer;
@@ -88,6 +91,7 @@ namespace Stubs.Server
         {
             Sessions.TryRemove(this, out _);
             _renewalTimer?.Dispose();
+            _remedyIds.Clear();
             _claims = null;
             _entitlement = null;
         }
@@ -155,9 +159,15 @@ namespace Stubs.Server
         private void AfterSignIn()
         {
             var earned = (_claims["claims"] as JsonArray ?? new JsonArray()).Select(claim => (string) claim).ToList();
-            foreach (var remedy in _site.Remedies.Where(r => r.ClaimSuffix == null || !earned.Contains(r.ClaimSuffix)))
+            foreach (var remedy in _site.Remedies)
             {
-                var parameters = new JsonObject { ["message"] = remedy.Message, ["actionIdentifier"] = Guid.NewGuid().ToString() };
+                if (earned.Contains(remedy.ClaimSuffix))
+                {
+                    _remedyIds.TryRemove(remedy, out _);
+                    continue;
+                }
+                if (remedy.Type == "display-message" && _remedyIds.ContainsKey(remedy)) continue;
+                var parameters = new JsonObject { ["message"] = remedy.Message, ["actionIdentifier"] = _remedyIds.GetOrAdd(remedy, _ => Guid.NewGuid().ToString()) };
                 if (remedy.Type != "display-message")
                 {
                     parameters["claimSuffix"] = remedy.ClaimSuffix;

@@ -99,7 +99,10 @@ namespace Stubs.Server
                 {
                     return;
                 }
-                new Thread(() => Serve(client, site, gateway, certificate)) { IsBackground = true }.Start();
+                // After rotate-ca the gateway gets a certificate from the CA now in use.
+                if (!_context.IsIssuedByCa(certificate)) certificate = _context.IssueServerCertificate(gateway.Host);
+                var current = certificate;
+                new Thread(() => Serve(client, site, gateway, current)) { IsBackground = true }.Start();
             }
         }
 

@@ -14,7 +14,11 @@ namespace Stubs.Server
 {
     public class ServerContext
     {
-        private readonly byte[] _tokenKey = RandomNumberGenerator.GetBytes(32);
+        /// <summary>
+        /// HMAC key of the tokens, derived from the key of the last CA the stand-in will use (the next CA when there
+        /// is one), so tokens stay valid across a restart and rotate-ca.
+        /// </summary>
+        private readonly byte[] _tokenKey;
 
         public ServerConfig Config { get; }
         /// <summary>The CA in use, with its private key.</summary>
@@ -54,6 +58,8 @@ namespace Stubs.Server
                 SaveCa();
             }
             ServerCertificate = IssueServerCertificate(config.Host);
+            using var key = (NextCa ?? Ca).GetRSAPrivateKey();
+            _tokenKey = HMACSHA256.HashData(Encoding.UTF8.GetBytes("token-signing-key"), key.ExportPkcs8PrivateKey());
         }
 
         /// <summary>Keeps the CA (and next CA) in Config.CaFile, so clients that pinned it still trust a restarted stand-in.</summary>
