@@ -127,6 +127,7 @@ namespace Stubs.Server
                     return SignIn(body);
                 case "POST /api/authentication/refresh":
                     var (refreshUser, refreshToken) = SignedInUser(request);
+                    if ((long) refreshToken["iat"] <= refreshUser.PasswordChanged) throw new HttpError(401, "The password has changed: sign in again");
                     return new JsonObject { ["claimsToken"] = _context.CreateClaimsToken(refreshUser, Claims(refreshToken)) };
                 case "POST /api/authentication/password":
                 case "POST /api/authentication/otp":

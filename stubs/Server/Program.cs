@@ -21,6 +21,12 @@ namespace Stubs.Server
             ServerContext.Log($"Profile URL: {context.ProfileUrl}");
 
             context.Commands["rotate-ca"] = words => context.RotateCa();
+            context.Commands["password"] = words =>
+            {
+                var user = context.Config.FindUser(words[1]);
+                user.Password = words[2];
+                user.PasswordChanged = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            };
             context.Commands["help"] = words => ServerContext.Log("Commands: " + string.Join(", ", context.Commands.Keys));
             context.Commands["quit"] = words => controller.StopAsync().Wait();
             new System.Threading.Thread(() => ReadCommands(context)) { IsBackground = true }.Start();

@@ -71,6 +71,8 @@ namespace Stubs.Server
         public bool Push { get; set; }
         public string Fido2Pin { get; set; }
         public string PasswordExpires { get; set; }
+        /// <summary>Unix time of the last change by the typed command `password`; claims tokens issued until then are not refreshed.</summary>
+        public long PasswordChanged { get; set; }
         public List<string> Sites { get; set; } = new List<string>();
 
         public string Dn => DistinguishedName ?? $"CN={Name},OU=Users";
