@@ -761,11 +761,16 @@ namespace Shared.Client.Logic
         /// </summary>
         private void HandleAppShortcutLaunched(string uri, string source, bool succeeded)
         {
-            if (!succeeded && _userActionLifeCycleLogic == null)
+            if (succeeded)
+            {
+                return;
+            }
+
+            if (_userActionLifeCycleLogic == null)
             {
                 _actionCenterProvider.RequestNewInput(new UnsupportedShortcutAction(source));
             }
-            else if (!succeeded)
+            else
             {
                 _userActionLifeCycleLogic.Consume(new UnsupportedShortcutConsumable(source));
             }
