@@ -283,6 +283,8 @@ namespace Shared.Client.Logic
             _loginLogic?.Dispose();
             _sitesLogic?.Dispose();
             _siteStatusProvider?.Dispose();
+            _clientAppLogic?.Dispose();
+            _userActionLifeCycleLogic?.Dispose();
 
             Shutdown();
 
@@ -478,7 +480,7 @@ namespace Shared.Client.Logic
                 _sitesLogic = null;
                 _clientAppLogic.Dispose();
                 _clientAppLogic = null;
-                _loginData = null;
+                _loginData = new LoginData();
             }
         }
 
@@ -593,8 +595,8 @@ namespace Shared.Client.Logic
                 _actionCenterProvider.CleanUp();
             }
 
-            UpdateInternalState(_queuedState);
-            _queuedState = null;
+            // Taken in one step, so a state queued by another thread meanwhile is not lost.
+            UpdateInternalState(Interlocked.Exchange(ref _queuedState, null));
         }
 
         /// <summary>

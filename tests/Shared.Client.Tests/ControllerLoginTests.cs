@@ -75,6 +75,25 @@ namespace Shared.Client.Tests
         }
 
         [Fact]
+        public void SignInRetriedWithTheNextCaIsRefusedLikeTheFirst()
+        {
+            using (var controller = StandInController.With(c => { }))
+            {
+                var client = new ControllerClient();
+                var loginData = client.SignIn(controller, "Local", "alice", "alice-pw");
+                client.Certificates.RetrieveNextCaCertificate(controller.Url, client.Api.CoreApi, client.Tokens.ClaimsToken);
+                controller.Context.RotateCa();
+                controller.Restart();
+                ((CredentialProvider) loginData.IdentityProvider).Credentials = new Credentials("alice", "nope");
+
+                var e = Assert.Throws<ErrorMessageException>(() => client.LoginApi.Login(loginData,
+                    new AuthenticationDisplayMessages(loginData.IdentityProvider.AuthenticationFailureMessage)));
+                Assert.Equal(DisplayMessages.InvalidPassword, e.Message);
+                Assert.Equal(controller.Context.CaPem, client.Certificates.CaCertificate);
+            }
+        }
+
+        [Fact]
         public void FingerprintMismatchIsRefusedAndTheCaIsNotPinned()
         {
             var client = new ControllerClient();

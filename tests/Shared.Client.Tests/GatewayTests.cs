@@ -247,6 +247,22 @@ namespace Shared.Client.Tests
         }
 
         [Fact]
+        public void WithoutAClaimsTokenNoSiteIsSignedIn_UntilOneComes()
+        {
+            Start();
+            var token = _client.Tokens.ClaimsToken;
+            _client.Tokens.ClaimsToken = null;
+            _client.Tokens.ClaimsTokenValidity = TokenValidity.NeedsRefresh;
+
+            var later = DateTime.UtcNow.AddSeconds(3);
+            TickUntil(() => Sessions("Site B").Any() && DateTime.UtcNow > later);
+            Assert.DoesNotContain(_sites.GetSites(), site => site.Connected);
+
+            _client.Tokens.ClaimsToken = token;
+            TickUntil(AllSitesConnected);
+        }
+
+        [Fact]
         public void TokenUpdateWithoutSession_LogsInAgain()
         {
             Start();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -118,8 +119,23 @@ namespace Shared.Client.Tests
             a.ExcludedRoutes.Add("10.10.99.0/24");
             var context = new ServerContext(new ServerConfig { Host = "127.0.0.1", Sites = { a, Site("B", new[] { "10.20.0.0/16", "fd00:20::/32" }, "gw-b") } });
             var server = Start(context);
+            // A deployment without its JSON is refused, and its certificate is not logged.
+            var log = new StringWriter();
+            var stderr = Console.Error;
+            Console.SetError(log);
+            try
+            {
+                _device.Deploy(null, "p12-secret", context.CaPem);
+            }
+            finally
+            {
+                Console.SetError(stderr);
+            }
+            Assert.Contains("Got bad deployment", log.ToString());
+            Assert.DoesNotContain("p12-secret", log.ToString());
 
-            _device.Deploy(Deployment(context.Config, new List<string> { "10.10.0.53", "fd00::53" }, new List<string> { "corp.example", "dns.server.10.1.2.3.lab.example" }),
+            _device.Deploy(Deployment(context.Config, new List<string> { "10.10.0.53", "fd00::53" },
+                    new List<string> { "corp.example", "dns.server.10.1.2.3.lab.example", "dns.server.lab" }),
                 P12(context), context.CaPem);
 
             WaitFor(() => Status("A").Status == "Up" && Status("B").Status == "Up");
@@ -254,11 +270,13 @@ namespace Shared.Client.Tests
             Start(context);
             WaitFor(() => Status("A").Status == "Up");
 
-            Task.Run(() => untrusting.Deploy(Deployment(context.Config), P12(context), otherCa.CaPem));
+            var deployed = Task.Run(() => untrusting.Deploy(Deployment(context.Config), P12(context), otherCa.CaPem));
             WaitFor(() => untrustingEvents > 0);
             Thread.Sleep(3000);
             Assert.Equal(1, untrustingEvents);
             Assert.Equal((uint)SslErrorCode.ERR_CONNECT_CA_CERT_ERROR, untrustingStatuses.Statuses["A"].ErrorCode);
+            // With every site given up, the deployment returns.
+            Assert.True(deployed.IsCompleted);
             untrusting.Logout();
         }
     }

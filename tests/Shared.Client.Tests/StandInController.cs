@@ -19,7 +19,7 @@ namespace Shared.Client.Tests
     /// </summary>
     public sealed class StandInController : IDisposable
     {
-        private readonly WebApplication _app;
+        private WebApplication _app;
 
         public StandInController() : this(null)
         {
@@ -43,6 +43,16 @@ namespace Shared.Client.Tests
         public ServerContext Context { get; }
 
         public ControllerUrl Url => new ControllerUrl(new Uri(Context.ControllerUrl));
+
+        /// <summary>
+        /// Stops and listens again on the same port, so clients connect anew.
+        /// </summary>
+        public void Restart()
+        {
+            _app.StopAsync().Wait();
+            Context.Config.Port = Context.ControllerPort;
+            _app = ControllerService.Start(Context);
+        }
 
         public void Dispose()
         {

@@ -433,11 +433,16 @@ namespace Shared.Client.Logic.Components.Controller
                 string reason = null;
 				if (e.StatusCode == HttpResponseCode.Unauthorized)
 				{
-                    // Only a 401 body is parsed for a reason message. If the body yields no
-                    // object, reading Message throws NullReferenceException, which replaces the
-                    // HttpException.
-                    var err = Serializer.ToObject<ControllerErrorContract>(e.Body, null);
-                    reason = err.Message;
+                    // Only a 401 body is parsed for a reason message; an empty or unparsable body
+                    // gives none.
+                    try
+                    {
+                        var err = Serializer.ToObject<ControllerErrorContract>(e.Body, null);
+                        reason = err?.Message;
+                    }
+                    catch (FormatException)
+                    {
+                    }
 				}
 
                 // An ongoing RADIUS exchange, shown by a non-null State, that gets a 401 or 500 is

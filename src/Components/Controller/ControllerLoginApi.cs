@@ -328,9 +328,10 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 if (!_controllerApi.MigrateNextCaCertificate(_controllerUrl)) throw;
 
-                // Retried once after migrating to the next CA; a second certificate failure
-                // propagates, and this retry's password warning is not recorded.
-                _controllerApi.UpdateClaimsToken(loginData.IdentityProvider);
+                // Retried once after migrating to the next CA, through the same error mapping and
+                // password warning; the next CA is then used up, so a second certificate failure
+                // propagates.
+                LoginController(loginData, authenticationDisplayMessage);
             }
             catch (HttpSeeOtherException)
             {

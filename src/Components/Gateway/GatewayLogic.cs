@@ -349,8 +349,8 @@ namespace Shared.Client.Logic.Components.Gateway
 			    !_waitingClaimsTokenUpdate)
 			{
 				var loginResult = HandleLoginRequest(controlChannelClient);
-				// Aborted is never returned here, since HandleLoginRequest reports a missing
-				// claims token as Success. That case falls through and may clear the Login action.
+				// Aborted is never returned here; without a claims token HandleLoginRequest gives
+				// Continue, so the Login action waits for one.
 				if (loginResult != ProcessResult.Aborted)
 				{
 					if (loginResult == ProcessResult.Failed)
@@ -411,9 +411,10 @@ namespace Shared.Client.Logic.Components.Gateway
 
 		private ProcessResult HandleLoginRequest(IControlChannelClient controlChannelClient)
 		{
-			// One request is kept across passes. Continue means it is still awaiting a reply.
+			// One request is kept across passes. Continue means it is still awaiting a reply, or a
+			// claims token to send.
 			if (_loginRequestHandler == null && !CreateLoginRequest(controlChannelClient, out _loginRequestHandler))
-				return ProcessResult.Success;
+				return ProcessResult.Continue;
 
 			if (!_loginRequestHandler.ResultCollected())
 				return ProcessResult.Continue;

@@ -32,6 +32,7 @@ namespace Shared.Proxy
         private bool _redeploying;
         private bool _proxyRunning = false;
         private bool _keepConnecting = true;
+        private int _connectingSites;
         private static IProxyAutoConfig _proxyAutoConfig = null;
         private static OsProxyConfig _currentOsProxyConfig;
         private string _jsonDeployment;
@@ -303,7 +304,7 @@ namespace Shared.Proxy
         {
             if(deploymentJson == null || p12 == null || ca == null)
             {
-                Log.Warn("Got bad deployment " + deploymentJson + " " + p12 + " "  +ca);
+                Log.Warn("Got bad deployment " + deploymentJson);
                 return;
             }
             // Same inputs as the last applied deployment mean nothing to do; this check avoids
@@ -356,7 +357,7 @@ namespace Shared.Proxy
             bool status = false;
 
             // Throws KeyNotFoundException when the site id is not a registered proxy site.
-            lock (_vpnDeployment.Sites)
+            lock (_vpnProxySites)
             {
                 VpnProxySite site = _vpnProxySites[contract.SiteId];
                 Log.Debug("SendToServer / " + site.Name + " : " + message);
@@ -433,7 +434,7 @@ namespace Shared.Proxy
                 // return at once.
                 _keepConnecting = false;
 
-                lock (deployment?.Sites)
+                lock (_vpnProxySites)
                 {
                     Log.Debug("Sites Logout");
                     foreach (var vpnsite in deployment?.Sites ?? new List<VpnSite>())
@@ -461,7 +462,10 @@ namespace Shared.Proxy
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
-                    _vpnProxySites.Clear();
+                    lock (_vpnProxySites)
+                    {
+                        _vpnProxySites.Clear();
+                    }
                 }
             }
 
@@ -514,10 +518,13 @@ namespace Shared.Proxy
 
             // Resets native gateways and routes from any earlier deployment before sites are added
             // again.
-            if(_vpnProxySites.Count > 0)
+            lock (_vpnProxySites)
             {
-                SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-                _vpnProxySites.Clear();
+                if(_vpnProxySites.Count > 0)
+                {
+                    SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                    _vpnProxySites.Clear();
+                }
             }
 
             foreach (VpnSite vpnsite in _vpnDeployment.Sites)
@@ -550,12 +557,12 @@ namespace Shared.Proxy
 
             bool noSites;
             // Waits until at least one site has registered, since DNS setup needs a connected
-            // gateway. With no site able to connect, this loop never ends.
+            // gateway, or until no site is still connecting (none, or all gave up).
             do
             {
                 lock (_vpnProxySites)
                 {
-                    noSites = _vpnProxySites.Count==0;
+                    noSites = _vpnProxySites.Count==0 && _connectingSites > 0;
                 }
                 Thread.Sleep(500);
             } while(noSites);
@@ -598,8 +605,17 @@ namespace Shared.Proxy
                             {
                                 ++c;
                             }
-                            s = _sd.Substring(j + 1);
-                            Log.Info("DNS Server: " + _sd.Substring(i, j - i) + " will be used for DNS Search Domain: " + s);
+                            // With fewer than four dots there is no server and domain: the entry is dropped.
+                            if (j != -1)
+                            {
+                                s = _sd.Substring(j + 1);
+                                Log.Info("DNS Server: " + _sd.Substring(i, j - i) + " will be used for DNS Search Domain: " + s);
+                            }
+                            else
+                            {
+                                s = string.Empty;
+                                Log.Warn("Invalid DNS Search Domain: " + _sd);
+                            }
                         }
                         else // and do not accept ipv6 without encloseded in []
                         {
@@ -653,8 +669,9 @@ namespace Shared.Proxy
                 Log.Info("Reconnecting to Site: '" + site.Name + "'");
             }
 
+            Interlocked.Increment(ref _connectingSites);
             Thread t = new Thread(
-                () => ConnectSite(site))
+                () => { ConnectSite(site); Interlocked.Decrement(ref _connectingSites); })
             {
                 IsBackground = true
             };
@@ -699,6 +716,13 @@ namespace Shared.Proxy
 
                     lock (_vpnProxySites)
                     {
+                        // Logout ran while this site connected: it is not left registered.
+                        if (!_keepConnecting)
+                        {
+                            SdpProxyWrapper.sdp_proxy_del_gateway(_proxyPtr, site.ProxySiteId);
+                            site.CloseTunnel(false);
+                            return;
+                        }
                         // Registered by name, so a reconnect replaces the earlier entry for the
                         // same site.
                         _vpnProxySites[site.Name] = site;

@@ -16,7 +16,7 @@ namespace Shared.Client.Logic.Components.Ui.Types
         }
 
         [DataMember]
-        public string Message { get; }
+        public string Message { get; private set; }
 
         /// <summary>
         /// True only when a message is present, so a null instance or an empty message both read as

@@ -25,9 +25,10 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View
         {
             switch (model.View)
             {
-                // The four connection screens share one view, which reads the model. Disconnecting
-                // is not listed and so falls to the setup view.
+                // The connection screens share one view, which reads the model; Disconnecting keeps
+                // it until the sign-out is done.
                 case ModelViewType.Connecting:
+                case ModelViewType.Disconnecting:
                 case ModelViewType.Connected:
                 case ModelViewType.NoneConnected:
                 case ModelViewType.PartiallyConnected:
@@ -36,7 +37,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View
                 case ModelViewType.Login:
                     return _loginView.GetContract(viewAction);
                 
-                // Setup, Disconnecting and any other view not listed above get the setup contract.
+                // Setup and any other view not listed above get the setup contract.
                 default:
                     return _setupView.GetContract();
             }
