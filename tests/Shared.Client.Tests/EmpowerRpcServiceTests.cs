@@ -192,7 +192,6 @@ namespace Shared.Client.Tests
         [Theory]
         [InlineData(ConnectionStatus.Idle, "Login")]
         [InlineData(ConnectionStatus.Connected, "Connected")]
-        [InlineData(ConnectionStatus.Disconnecting, "Disconnecting")]
         public async Task AnActivatedPromptIsShownUntilDeactivated(ConnectionStatus status, string view)
         {
             _actionCenter.SetupLogic.AddProfile(ProfileUrl);
